@@ -1,0 +1,37 @@
+using System;
+using UnityEngine;
+
+namespace AlreNor.Services.DevTools.Event {
+
+  public class ComponentListenerRef : MonoBehaviour, IListenerRef {
+    private ListenerRef _listenerRef;
+    public Action OnDisposeMethod;
+
+    public ComponentListenerRef() {
+      _listenerRef = new ListenerRef();
+    }
+
+    public void Dispose() {
+      _listenerRef.Dispose();
+    }
+
+    public Boolean IsDisposed() {
+      return _listenerRef.IsDisposed();
+    }
+
+    public void Dispose(Boolean disposing) {
+      _listenerRef.Dispose(disposing);
+    }
+
+    public void OnDispose() {
+      if (OnDisposeMethod != null) {
+        OnDisposeMethod();
+      }
+    }
+
+    private void OnDestroy() {
+      Dispose();
+    }
+  }
+
+}

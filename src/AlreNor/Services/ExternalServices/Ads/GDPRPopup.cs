@@ -1,0 +1,93 @@
+using System;
+using AlreNor.Services.DevTools;
+using AlreNor.Services.ExternalServices.Analytics;
+using RSG;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace AlreNor.Services.ExternalServices.Ads
+{
+	public class GDPRPopup : MonoBehaviour
+	{
+		[Header("URL")]
+		public string PrivacyURL = "https://games.example/#/privacy";
+
+		[Header("Buttons")]
+		public Button AcceptButton;
+		public Button RejectButton;
+		public Button CloseButton;
+		public Button PrivacyButton;
+
+		[Header("Animator")]
+		public Animator Animator;
+		public string AnimatorCloseTrigger = "Close";
+
+		IAdsProvider _provider;
+
+		RSG.Promise<bool> _closePromise;
+
+		private void Awake()
+		{
+			if (string.IsNullOrEmpty(PrivacyURL))
+			{
+				PrivacyURL = "https://games.example/#/privacy";
+			}
+			else if (!PrivacyURL.StartsWith("http://") && !PrivacyURL.StartsWith("https://"))
+			{
+				PrivacyURL = "http://" + PrivacyURL;
+			}
+
+			SetupButtons();
+		}
+
+		internal IPromise<bool> GetCallBack()
+		{
+			if (_closePromise == null || _closePromise.CurState != PromiseState.Pending)
+			{
+				_closePromise = new Promise<bool>();
+			}
+
+			return _closePromise;
+		}
+
+		void SetupButtons()
+		{
+			if (AcceptButton != null)
+			{
+				AcceptButton.onClick.RemoveAllListeners();
+				AcceptButton.onClick.AddListener(() => { _closePromise.Resolve(true); AdsCenter.Instance.SetGDPRConsent(GDPREvents.CONSENT_TYPE.ACCEPTED); Sequence.Run(Close, 0.2f); });
+			}
+
+			if (RejectButton != null)
+			{
+				RejectButton.onClick.RemoveAllListeners();
+				RejectButton.onClick.AddListener(() => { _closePromise.Resolve(false); AdsCenter.Instance.SetGDPRConsent(GDPREvents.CONSENT_TYPE.DENIED); Sequence.Run(Close, 0.2f); });
+			}
+
+			if (CloseButton != null)
+			{
+				CloseButton.onClick.RemoveAllListeners();
+				CloseButton.onClick.AddListener(() => { _closePromise.Reject(new Exception("No status defined.")); AdsCenter.Instance.SetGDPRConsent(GDPREvents.CONSENT_TYPE.UNKNOWN); Sequence.Run(Close, 0.2f); });
+			}
+
+			if (PrivacyButton != null)
+			{
+				PrivacyButton.onClick.RemoveAllListeners();
+				PrivacyButton.onClick.AddListener(() => { Application.OpenURL(PrivacyURL); });
+			}
+		}
+
+		void Close()
+		{
+			if (Animator == null)
+			{
+				Destroy(gameObject);
+				return;
+			}
+
+			Animator.SetTrigger(AnimatorCloseTrigger);
+
+			Sequence.Run(() => { Destroy(gameObject); }, 1);
+		}
+	}
+}
