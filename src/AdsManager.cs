@@ -1,5 +1,4 @@
 using Com.LuisPedroFonseca.ProCamera2D;
-using ZALDATO;
 using AlreNor.Libs.JSON;
 using AlreNor.Services.DevTools;
 using AlreNor.Services.DevTools.Cache;

@@ -1,6 +1,4 @@
 using AlreNor.Services.ExternalServices.Analytics;
-using AlreNor.Services.MetaGame.Collectible;
-using AlreNor.Services.MetaGame.Level;
 using AlreNor.Services.MetaGame.Shop;
 using UnityEngine;
 
@@ -15,15 +13,18 @@ public class AnalyticsManager : MonoBehaviour {
     }
 
     public void ShowRatePopup() {
+        AnalyticsCenter.SendEvent("rate popup:show");
     }
 
     public void BuyNoAds() {
+        GameEvents.Bought(AdsManager.noAdsBundle);
     }
 
     public void SendUnlock(ShopProduct p) {
     }
 
     public void SendSelect(ShopProduct p) {
+        AnalyticsCenter.SendEvent("select skin:" + p.ProductId);
     }
 
     /// <summary>

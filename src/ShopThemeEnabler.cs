@@ -1,4 +1,3 @@
-using Standalone;
 using UnityEngine;
 using AlreNor.Services.MetaGame.Shop;
 using AlreNor.Services.DevTools;

@@ -1,6 +1,4 @@
 using AlreNor.Services.DevTools;
-using AlreNor.Services.DevTools.Media;
-using AlreNor.Services.DevTools.PurchasingService;
 using AlreNor.Libs.JSON;
 using AlreNor.Services.MetaGame.Shop;
 using AlreNor.Services.MetaGame.Achievements.Model;

@@ -1,12 +1,10 @@
 using UnityEngine;
 using TMPro;
-using Standalone;
 using AlreNor;
 using AlreNor.Services.DevTools;
 using AlreNor.Tools;
 using AlreNor.Tools.Extensions;
 using AlreNor.Services.MetaGame.Shop;
-using AlreNor.Services.MetaGame.Shop.Model;
 using AlreNor.Services.MetaGame.Achievements.Model;
 using AlreNor.Services.MetaGame.Achievements;
 

@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.Serialization;
 using System;
 using System.Text;
 using System.Security.Cryptography;

@@ -94,6 +94,10 @@ namespace AlreNor.Services.GamingCloud
 		
 		public void UpdateUnitySetting() 
 		{
+			UnityEditor.PlayerSettings.productName = Name;
+			UnityEditor.PlayerSettings.applicationIdentifier = AndroidAppId;
+			UnityEditor.PlayerSettings.bundleVersion = VersionNumber;
+			UnityEditor.PlayerSettings.Android.bundleVersionCode = GetAndroidVersionCode();
 		}
 
 		public override string GetPageIndex(string pageIndexKey="")

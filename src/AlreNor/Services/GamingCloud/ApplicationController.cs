@@ -102,7 +102,7 @@ namespace AlreNor.Services.GamingCloud
 			{ 				
 				Application.Init(data);
 				Application.UpdateUnitySetting();
-				return DataLoader.GetOne<Application>("/admin/application/update", "application", Application.ToJSON(), isDirty: true, file: file);
+				return DataLoader.GetOne<Application>("/admin/application/update", "application", Application.ToJSON(), file: file);
 			})
 				.Then(app =>
 			{	

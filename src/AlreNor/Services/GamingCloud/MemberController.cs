@@ -100,8 +100,7 @@ namespace AlreNor.Services.GamingCloud
 			return DataLoader.GetMap<Organization>(
 				"/admin/member/get/applications",
 				"memberships",
-				cacheKey: "MEMBER_APPLICATIONS",
-				cachePersistent: false
+				cacheKey: "MEMBER_APPLICATIONS"
 			);
 		}
 	}

@@ -23,7 +23,7 @@ namespace AlreNor.Tools.Unity
         private static IEnumerator CoroutineLoadFile(string path, Promise<string> promise, WorkspaceSettings.ENVIRONMENT? environment = null)
         {
             path = GetStreamingAssetPath(path, environment);
-            string filePath = Application.streamingAssetsPath + "/" + path;
+            string filePath = UnityEngine.Application.streamingAssetsPath + "/" + path;
 
             if (filePath.Contains("://"))
             {
@@ -56,7 +56,7 @@ namespace AlreNor.Tools.Unity
 
         private static IEnumerator CoroutineLoadAssetBundle(string path, Promise<AssetBundle> promise)
         {
-            var filePath = Application.streamingAssetsPath + "/" + path;
+            var filePath = UnityEngine.Application.streamingAssetsPath + "/" + path;
             Debug.Log("Path : " + filePath);
             var req = new WWW(filePath);
             yield return req;
@@ -73,6 +73,10 @@ namespace AlreNor.Tools.Unity
             string content,
             WorkspaceSettings.ENVIRONMENT? environment = null)
         {
+            path = GetStreamingAssetPath(path, environment);
+            string filePath = UnityEngine.Application.streamingAssetsPath + "/" + path;
+            Directory.CreateDirectory(Path.GetDirectoryName(filePath));
+            File.WriteAllText(filePath, content);
         }
 
         #region JSON

@@ -2,7 +2,6 @@ using AlreNor.Services.DevTools;
 using AlreNor.Services.DevTools.Cache;
 using AlreNor.Services.ExternalServices.Analytics;
 using AlreNor.Services.GamingCloud;
-using AlreNor.Services.GamingCloud.WorkspaceSettings;
 using AlreNor.Services.Security;
 using AlreNor.Tools;
 using AlreNor.Tools.Class;

@@ -3,7 +3,6 @@ using AlreNor.Services.ExternalServices.Analytics;
 using AlreNor.Tools;
 using AlreNor.Tools.Extensions;
 using AlreNor.Tools.Unity;
-using MoPubInternal.ThirdParty.MiniJSON;
 using RSG;
 using System;
 using UnityEngine;

@@ -1,0 +1,6 @@
+namespace AlreNor.Services.DevTools.Event {
+
+  public interface IHandler {
+  }
+
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace AlreNor.Services.DevTools.Event {
+
+  public interface IListenerRef {
+    Boolean IsDisposed();
+  }
+
+}

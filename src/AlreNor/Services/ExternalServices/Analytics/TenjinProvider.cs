@@ -1,0 +1,6 @@
+namespace AlreNor.Services.ExternalServices.Analytics
+{
+	public class TenjinProvider
+	{
+	}
+}

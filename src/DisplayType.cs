@@ -1,0 +1,6 @@
+public enum DisplayType {
+    None,
+    Interstitial,
+    PopupRate,
+    PopupNoAds
+}

@@ -1,0 +1,4 @@
+public enum PC2DAddOrRemoveCameraTarget {
+    Add,
+    Remove
+}
