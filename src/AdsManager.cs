@@ -60,6 +60,7 @@ public class AdsManager : MonoBehaviour {
     // Use this for initialization
     void Start() {
         // init ads
+        AdsCenter.SetCustomGDPR(gdprPopup, gdprPopup.transform.parent);
         AdsCenter.Init(minDelayBetweenInterstials, maxDelayBetweenInterstials, nbGamesBetweenInterstitials, adOnFirstGame);
         // ShowGDPRPopup passes true for the user-requested case.
         AdsCenter.Instance.ShowGDPRPopUp(false);

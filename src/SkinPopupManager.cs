@@ -48,7 +48,7 @@ public class SkinPopupManager : Singleton<SkinPopupManager> {
         }
         Hide();
         // The shop opens only when the last queued skin is dismissed.
-        if (list.Count > 1)
+        if (list.Count > 0)
         {
             return;
         }

@@ -29,7 +29,7 @@ namespace AlreNor.Services.GamingCloud
 			Environment = environment;
 			Init(
 				DataCache.GetJSONObject(
-					CACHE_KEY
+					CACHE_KEY, environment: environment
 				)
 			);
 		}

@@ -169,7 +169,7 @@ namespace AlreNor.Services.DevTools.StateMachine
             foreach (string k in _sharedData.Keys)
             {
                 list += " " + k;
-                r.Add(k);
+                r = r.Add(k);
             }
             Debug.Log(list);
 

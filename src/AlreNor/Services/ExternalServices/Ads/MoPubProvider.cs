@@ -173,13 +173,14 @@ namespace AlreNor.Services.ExternalServices.Ads
         public IPromise<bool> DisplayInterstitial()
         {
             MrDuaUtils.THIS.ShowAdsInterstitial();
-            return interPromise;
+            return Promise<bool>.Resolved(true);
         }
 
         public IPromise<string> DisplayRewarded()
         {
             rewardedPromise = new Promise<string>();
             videoRewarded = null;
+            EventListenerCenter.Default.SetValueAndForceNotify(AdsCenter.Notif_Rewarded_Started, true);
             MrDuaUtils.THIS.CallShowVideoReward(1);
             Debug.LogError("IMO-" + rewardedPromise.Name);
             return rewardedPromise;
@@ -494,6 +495,7 @@ namespace AlreNor.Services.ExternalServices.Ads
         {
             loadingRewarded = false;
             rewardedReady = true;
+            EventListenerCenter.Default.SetValueAndForceNotify(AdsCenter.Notif_Rewarded_Loaded, true);
         }
 
         /// <summary>
@@ -513,6 +515,7 @@ namespace AlreNor.Services.ExternalServices.Ads
         /// </summary>
         public void HandleVideoRewarded()
         {
+            videoRewarded = Guid.NewGuid().ToString();
             rewardedReady = false;
         }
 
@@ -521,6 +524,8 @@ namespace AlreNor.Services.ExternalServices.Ads
         /// </summary>
         public void HandleVideoClose()
         {
+            if (rewardedPromise != null && rewardedPromise.CurState == PromiseState.Pending)
+                rewardedPromise.Resolve(videoRewarded);
             rewardedReady = false;
         }
 
