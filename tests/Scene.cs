@@ -24,14 +24,25 @@ public static class Scene
         new Thread(() => { foreach (Action a in queue.GetConsumingEnumerable()) a(); }) { IsBackground = true }.Start();
     }
 
-    /// <summary>Runs the test body on the engine's main thread, on a new device.</summary>
-    public static void Run(Action body)
+    /// <summary>The game server stand-in, started once in this process.</summary>
+    public static readonly GameServer Server = StartServer();
+
+    static GameServer StartServer()
+    {
+        GameServer server = new GameServer(0, Path.Combine(AppContext.BaseDirectory, "StreamingAssets"));
+        server.Start();
+        return server;
+    }
+
+    /// <summary>Runs the test body on the engine's main thread, on a new device: online talks to
+    /// the server stand-in, offline to a port where nothing listens.</summary>
+    public static void Run(Action body, bool online = false)
     {
         ExceptionDispatchInfo error = null;
         using ManualResetEventSlim done = new ManualResetEventSlim();
         queue.Add(() =>
         {
-            try { NewDevice(); body(); }
+            try { NewDevice(online); body(); }
             catch (Exception e) { error = ExceptionDispatchInfo.Capture(e); }
             finally { done.Set(); }
         });
@@ -40,7 +51,7 @@ public static class Scene
     }
 
     /// <summary>Empty saved data and a copy of the game's StreamingAssets, as on a new install.</summary>
-    public static void NewDevice()
+    public static void NewDevice(bool online)
     {
         string dir = Path.Combine(Path.GetTempPath(), "sling-tests", Guid.NewGuid().ToString("N"));
         string assets = Path.Combine(dir, "StreamingAssets");
@@ -50,6 +61,8 @@ public static class Scene
             Directory.CreateDirectory(Path.GetDirectoryName(copy));
             File.Copy(file, copy);
         }
+        string settings = Path.Combine(assets, "workspace_settings.json");
+        File.WriteAllText(settings, File.ReadAllText(settings).Replace("127.0.0.1:5080", "127.0.0.1:" + (online ? Server.Port : ClosedPort())));
         Application.streamingAssetsPath = assets;
         Application.persistentDataPath = Path.Combine(dir, "PersistentData");
         Relaunch();
@@ -92,6 +105,15 @@ public static class Scene
     public static void Frames(float seconds)
     {
         for (float t = 0; t < seconds; t += 1f / 30) Frame();
+    }
+
+    static int ClosedPort()
+    {
+        System.Net.Sockets.TcpListener listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     static void Frame()
