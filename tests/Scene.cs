@@ -21,6 +21,8 @@ public static class Scene
 
     static Scene()
     {
+        // Downloads and file reads run on pool threads while frames run; don't let them queue.
+        ThreadPool.SetMinThreads(32, 32);
         new Thread(() => { foreach (Action a in queue.GetConsumingEnumerable()) a(); }) { IsBackground = true }.Start();
     }
 
