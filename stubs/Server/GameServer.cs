@@ -24,6 +24,7 @@ public class GameServer : IDisposable
     private class Member { public int Id; public string Password, Token; }
 
     private static readonly JsonSerializerOptions Relaxed = new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+    private static readonly string[] Environments = { "local", "stage", "production" };
     private static readonly string[] AppFields = { "name", "slug", "orgSlug", "iosAppId", "androidAppId", "versionNumber", "buildNumber", "icon_url" };
     private readonly string assets;
     private readonly object gate = new object();
@@ -32,6 +33,7 @@ public class GameServer : IDisposable
     private readonly Dictionary<string, JsonNode> achievements = new Dictionary<string, JsonNode>();
     private readonly Dictionary<string, long> owned = new Dictionary<string, long>();
     private readonly Dictionary<string, string> activated = new Dictionary<string, string>();
+    private readonly Dictionary<string, GameServer> stores = new Dictionary<string, GameServer>();
     private HttpListener listener;
     private int nextMemberId = 1;
 
@@ -92,7 +94,18 @@ public class GameServer : IDisposable
             }
             if (get && path != "") throw new ApiError(404, "Unknown route " + path);
             var f = get ? null : ReadForm(ctx.Request);
-            lock (gate) body = new JsonObject { ["data"] = get ? new JsonObject { ["status"] = "ok" } : Route(path, f) };
+            lock (gate)
+            {
+                // Each environment (first path segment, as the settings' server URLs give it) has its own store.
+                var store = this;
+                var env = path.Split('/').ElementAtOrDefault(1);
+                if (!get && env != null && Environments.Contains(env))
+                {
+                    if (!stores.TryGetValue(env, out store)) store = stores[env] = new GameServer(Port, assets);
+                    path = path.Substring(env.Length + 1);
+                }
+                body = new JsonObject { ["data"] = get ? new JsonObject { ["status"] = "ok" } : store.Route(path, f) };
+            }
         }
         catch (Exception e)
         {

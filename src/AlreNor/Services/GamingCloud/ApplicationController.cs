@@ -69,6 +69,7 @@ namespace AlreNor.Services.GamingCloud
 					return GetOne(Application.Slug, isAdmin);
 				})
 				.Catch((error) => Promise<Application>.Rejected(new Exception("No application was selected")));
+			IPromise<Application> promise = _initPromise;
 			
 			_initPromise.Catch(error =>
 			{
@@ -76,7 +77,7 @@ namespace AlreNor.Services.GamingCloud
 				return Promise<Application>.Rejected(error);
 			});
 			
-			return _initPromise;
+			return promise;
 		}
 
 		public static IPromise<Application> SelectApplication(string appSlug)

@@ -281,12 +281,13 @@ namespace AlreNor.Services.DevTools.Cache
         public static void CacheJSONArray(string key, JSONArray array, long time = -1, TIME_UNIT timeUnit = TIME_UNIT.Milliseconds, bool keepOnLogout = false, WorkspaceSettings.ENVIRONMENT? environment = null)
         {
             CheckIfInitialized();
+            var memoryKey = GetCacheKey(key, environment);
 
-            _cacheData[key] = new CachedData(array, time * (long)timeUnit, GetTimeStamp());
+            _cacheData[memoryKey] = new CachedData(array, time * (long)timeUnit, GetTimeStamp());
 
             ExecuteOnMainThread(() =>
             {
-                StoreData(key, _cacheData[key].ToString(), environment);
+                StoreData(key, _cacheData[memoryKey].ToString(), environment);
 
                 if (keepOnLogout || _keysToRemove.Contains(key)) return;
                 _keysToRemove.Add(key);
@@ -315,9 +316,10 @@ namespace AlreNor.Services.DevTools.Cache
         {
             CheckIfInitialized();
             cachedData = null;
-            if (_cacheData.ContainsKey(key))
+            var memoryKey = GetCacheKey(key, environment);
+            if (_cacheData.ContainsKey(memoryKey))
             {
-                cachedData = _cacheData[key];
+                cachedData = _cacheData[memoryKey];
                 if (cachedData == null)
                 {
                     RemoveOne(key, environment);
@@ -341,8 +343,8 @@ namespace AlreNor.Services.DevTools.Cache
             {
                 var json = JSON.Parse(value).AsObject;
                 cachedData = new CachedData(json);
-                _cacheData[key] = cachedData;
-                return !_cacheData[key].IsValid(out var data) ? null : data.AsArray;
+                _cacheData[memoryKey] = cachedData;
+                return !_cacheData[memoryKey].IsValid(out var data) ? null : data.AsArray;
             }
             catch (Exception e)
             {
@@ -406,8 +408,7 @@ namespace AlreNor.Services.DevTools.Cache
                 break;
             }
 
-            if (_cacheData.ContainsKey(key))
-                _cacheData.Remove(key);
+            _cacheData.Remove(GetCacheKey(key, environment));
 
             ExecuteOnMainThread(() =>
             {
