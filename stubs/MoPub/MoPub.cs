@@ -4,13 +4,13 @@ using UnityEngine;
 
 public class MoPubBase
 {
-    public enum BannerType { Size320x50, Size300x250 }
+    public enum BannerType { Size320x50 }
 
     public enum AdPosition { TopLeft, TopCenter, TopRight, Centered, BottomLeft, BottomCenter, BottomRight }
 
     public static class Consent
     {
-        public enum Status { Unknown, Denied, DoNotTrack, PotentialWhitelist, Consented }
+        public enum Status { Unknown, Denied, Consented }
     }
 }
 

@@ -58,9 +58,8 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
     }
 
     public class RuntimeAnimatorController : Object
@@ -88,16 +87,14 @@ namespace UnityEngine
     public sealed class Rigidbody2D : Component
     {
         public Vector2 velocity { get; set; }
-        public float mass { get; set; } = 1;
 
-        // Both modes change the velocity by force / mass (no physics step).
-        public void AddForce(Vector2 force, ForceMode2D mode = ForceMode2D.Force) => velocity += force * (1 / mass);
+        // Both modes change the velocity by the force, for a mass of 1 (no physics step).
+        public void AddForce(Vector2 force, ForceMode2D mode = ForceMode2D.Force) => velocity += force;
     }
 
     public sealed class PhysicsMaterial2D : Object
     {
         public float bounciness { get; set; }
-        public float friction { get; set; }
     }
 
     public sealed class CapsuleCollider2D : Component

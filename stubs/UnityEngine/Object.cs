@@ -192,7 +192,6 @@ namespace UnityEngine
         internal bool started;
 
         public Coroutine StartCoroutine(IEnumerator routine) => EngineHost.StartRoutine(this, routine);
-        public void StopAllCoroutines() => EngineHost.StopRoutines(this);
     }
 
     public class Transform : Component

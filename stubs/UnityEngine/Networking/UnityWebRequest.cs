@@ -8,7 +8,6 @@ namespace UnityEngine.Networking
         readonly WebJob job;
         internal DownloadHandler(WebJob job) { this.job = job; }
         public string text => job.done ? job.text : "";
-        public byte[] data => job.done ? job.data : new byte[0];
     }
 
     public class UnityWebRequestAsyncOperation : AsyncOperation
@@ -36,8 +35,6 @@ namespace UnityEngine.Networking
         public DownloadHandler downloadHandler { get; }
         public bool isDone => job.done;
         public bool isNetworkError => job.done && job.networkError;
-        public bool isHttpError => job.done && !job.networkError && job.code >= 400;
-        public long responseCode => job.done ? job.code : 0;
         public string error => job.done ? job.error : null;
 
         public UnityWebRequestAsyncOperation SendWebRequest()

@@ -25,7 +25,6 @@ namespace UnityEngine
         public override bool keepWaiting => !job.done;
         public string error => job.done ? job.error : null;
         public string text => job.done ? job.text : "";
-        public byte[] bytes => job.done ? job.data : new byte[0];
 
         public Texture2D texture
         {

@@ -6,7 +6,7 @@ using UnityEngine.Playables;
 namespace UnityEngine.Timeline
 {
     [Flags]
-    public enum ClipCaps { None = 0, Looping = 1, Blending = 16 }
+    public enum ClipCaps { None = 0 }
 
     public interface ITimelineClipAsset
     {
@@ -16,7 +16,6 @@ namespace UnityEngine.Timeline
     public class TimelineClip
     {
         public double start { get; set; }
-        public double duration { get; set; }
         public string displayName { get; set; }
         public Object asset { get; set; }
     }
@@ -30,7 +29,7 @@ namespace UnityEngine.Timeline
         // Adds a clip at time 0 (5 s long) holding a new asset of type T; set its start as needed.
         public TimelineClip CreateClip<T>() where T : PlayableAsset, new()
         {
-            var clip = new TimelineClip { asset = ScriptableObject.CreateInstance<T>(), duration = 5, displayName = typeof(T).Name };
+            var clip = new TimelineClip { asset = ScriptableObject.CreateInstance<T>(), displayName = typeof(T).Name };
             clips.Add(clip);
             return clip;
         }
