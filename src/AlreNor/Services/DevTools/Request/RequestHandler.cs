@@ -22,15 +22,7 @@ namespace AlreNor.Services.DevTools.Request
 
         public static IPromise<APIResponse> PostAsAdmin(string route, JSONObject parameters, bool useAppSlug, bool isSecure, FormFile file, WorkspaceSettings.ENVIRONMENT? environment = null)
         {
-            WorkspaceSettings.ENVIRONMENT env = environment ?? WorkspaceSettings.GetEnvironment();
-            JSONObject adminParameters = Copy(parameters);
-            MemberSession session = MemberController.SESSIONS[env];
-            if (session.IsOpen)
-            {
-                adminParameters["memberId"] = session.Id;
-                adminParameters["token"] = session.Token;
-            }
-            return Send(route, adminParameters, useAppSlug, false, isSecure, file, env);
+            return Send(route, parameters, useAppSlug, false, isSecure, file, environment ?? WorkspaceSettings.GetEnvironment());
         }
 
         /// <summary>
@@ -53,18 +45,34 @@ namespace AlreNor.Services.DevTools.Request
                 .Then(production => { responses[WorkspaceSettings.ENVIRONMENT.PRODUCTION] = production; return responses; });
         }
 
-        internal static IPromise<APIResponse> Send(string route, JSONObject parameters, bool useAppSlug, bool needSDKInitialized, bool isSecure, FormFile file, WorkspaceSettings.ENVIRONMENT? environment)
+        /// <summary>
+        /// An admin request names its environment, whose member session it carries.
+        /// </summary>
+        internal static IPromise<APIResponse> Send(string route, JSONObject parameters, bool useAppSlug, bool needSDKInitialized, bool isSecure, FormFile file, WorkspaceSettings.ENVIRONMENT? adminEnvironment)
         {
             if (needSDKInitialized)
             {
-                return SDK.InitServices().Then(ok => Send(route, parameters, useAppSlug, false, isSecure, file, environment));
+                return SDK.InitServices().Then(ok => Send(route, parameters, useAppSlug, false, isSecure, file, adminEnvironment));
             }
-            string serverURL = WorkspaceSettings.GetServerURL(environment ?? WorkspaceSettings.GetEnvironment());
+            string serverURL = WorkspaceSettings.GetServerURL(adminEnvironment ?? WorkspaceSettings.GetEnvironment());
             if (string.IsNullOrEmpty(serverURL))
             {
                 return Promise<APIResponse>.Rejected(new AlreNorError(ERROR_STATUS.UNKNOWN_ERROR, "No server for this environment"));
             }
-            JSONObject fields = Copy(parameters);
+            JSONObject fields = new JSONObject();
+            if (parameters != null)
+            {
+                foreach (string key in parameters.Keys)
+                {
+                    fields[key] = parameters[key];
+                }
+            }
+            MemberSession session = adminEnvironment == null ? null : MemberController.SESSIONS[adminEnvironment.Value];
+            if (session != null && session.IsOpen)
+            {
+                fields["memberId"] = session.Id;
+                fields["token"] = session.Token;
+            }
             fields["deviceId"] = SystemInfo.deviceUniqueIdentifier;
             if (useAppSlug && ApplicationController.Application != null && ApplicationController.Application.Slug != null)
             {
@@ -86,19 +94,6 @@ namespace AlreNor.Services.DevTools.Request
                 }
                 return Promise<APIResponse>.Resolved(new APIResponse(json["data"].AsObject));
             });
-        }
-
-        private static JSONObject Copy(JSONObject parameters)
-        {
-            JSONObject copy = new JSONObject();
-            if (parameters != null)
-            {
-                foreach (string key in parameters.Keys)
-                {
-                    copy[key] = parameters[key];
-                }
-            }
-            return copy;
         }
     }
 }
