@@ -1,4 +1,3 @@
-using System.Runtime.ExceptionServices;
 using AlreNor.Libs.JSON;
 using AlreNor.Services.DevTools.Request;
 using AlreNor.Services.MetaGame.Achievements;
@@ -14,30 +13,30 @@ public class AchievementsTests
     public void GetOneLooksAnUnknownIdUpInAFreshCatalogueThenRejects() => Scene.Run(() =>
     {
         Catalogue("{\"levels\":{\"id\":\"levels\",\"name\":\"Levels\",\"thresholds\":[]}}");
-        Assert.Equal(new[] { "levels" }, Wait(AchievementsController.GetAll()).Achievements.Keys);
-        Assert.Equal("Pirate", Wait(AchievementsController.GetOne("pirate")).Name); // only the server's catalogue has it
+        Assert.Equal(new[] { "levels" }, Scene.Wait(AchievementsController.GetAll()).Achievements.Keys);
+        Assert.Equal("Pirate", Scene.Wait(AchievementsController.GetOne("pirate")).Name); // only the server's catalogue has it
         Assert.Equal("Achievement nope not found", Error(AchievementsController.GetOne("nope")));
     }, online: true);
 
     [Fact]
     public void SetAndIncrementUserValueSaveItAndTellWhenAThresholdIsCrossed() => Scene.Run(() =>
     {
-        Assert.False(Wait(AchievementsController.SetUserValue("pirate", 1)));
-        Assert.True(Wait(AchievementsController.IncrementUserValue("pirate", 1)));  // 1 -> 2 reaches 2
-        Assert.False(Wait(AchievementsController.IncrementUserValue("pirate", 3))); // already past it
-        Assert.False(Wait(AchievementsController.SetUserValue("pirate", 1)));
-        Assert.True(Wait(AchievementsController.SetUserValue("pirate", 7)));        // crossed again from below
+        Assert.False(Scene.Wait(AchievementsController.SetUserValue("pirate", 1)));
+        Assert.True(Scene.Wait(AchievementsController.IncrementUserValue("pirate", 1)));  // 1 -> 2 reaches 2
+        Assert.False(Scene.Wait(AchievementsController.IncrementUserValue("pirate", 3))); // already past it
+        Assert.False(Scene.Wait(AchievementsController.SetUserValue("pirate", 1)));
+        Assert.True(Scene.Wait(AchievementsController.SetUserValue("pirate", 7)));        // crossed again from below
         Scene.Relaunch();
-        Assert.Equal(7, Wait(AchievementsController.GetOne("pirate")).UserValue);
+        Assert.Equal(7, Scene.Wait(AchievementsController.GetOne("pirate")).UserValue);
     });
 
     [Fact]
     public void IncrementUserValueSendsTheValueAndKeepsTheServersAnswer() => Scene.Run(() =>
     {
         Catalogue("{\"sent\":{\"id\":\"sent\",\"name\":\"Sent\",\"thresholds\":[]}}");
-        Wait(RequestHandler.Post("/achievements/send", new JSONObject { { "key", "sent" }, { "value", 4 }, { "increment", false } }));
-        Achievement sent = Wait(AchievementsController.GetOne("sent"));
-        Assert.False(Wait(AchievementsController.IncrementUserValue("sent", 1)));
+        Scene.Wait(RequestHandler.Post("/achievements/send", new JSONObject { { "key", "sent" }, { "value", 4 }, { "increment", false } }));
+        Achievement sent = Scene.Wait(AchievementsController.GetOne("sent"));
+        Assert.False(Scene.Wait(AchievementsController.IncrementUserValue("sent", 1)));
         Assert.Equal(1, sent.UserValue);
         Scene.Until(() => sent.UserValue == 5); // the server added 1 to its 4
     }, online: true);
@@ -46,12 +45,12 @@ public class AchievementsTests
     public void ClaimRewardUnlocksThePrizeOfTheThresholdWithAnActionTokenOnce() => Scene.Run(() =>
     {
         Assert.Equal("No reward available", Error(AchievementsController.ClaimReward("pirate")));
-        Wait(AchievementsController.GetOne("pirate")).RegisterActionToken("action", "token", 2);
-        AchievementReward reward = Wait(AchievementsController.ClaimReward("pirate"));
+        Scene.Wait(AchievementsController.GetOne("pirate")).RegisterActionToken("action", "token", 2);
+        AchievementReward reward = Scene.Wait(AchievementsController.ClaimReward("pirate"));
         Assert.Equal("pirate", Assert.Single(reward.Products).ProductId);
         Assert.NotNull(reward.User);
         Scene.Relaunch();
-        Assert.True(Wait(ShopController.GetCatalogue()).FindProduct("pirate").IsOwned);
+        Assert.True(Scene.Wait(ShopController.GetCatalogue()).FindProduct("pirate").IsOwned);
         Assert.Equal("No reward available", Error(AchievementsController.ClaimReward("pirate")));
     }, online: true);
 
@@ -61,7 +60,7 @@ public class AchievementsTests
         Catalogue("{\"levels\":{\"id\":\"levels\",\"name\":\"Levels\",\"thresholds\":[" +
             "{\"value\":2,\"prize\":{\"category\":\"skins\",\"product\":\"pirate\"}},{\"value\":5,\"prize\":{\"category\":\"skins\",\"product\":\"ninja\"}}]}}");
         Assert.Equal("No reward for this achievement", Error(AchievementsController.SetUserValueAndClaim("levels", 1)));
-        AchievementReward reward = Wait(AchievementsController.IncrementUserValueAndClaim("levels", 4));
+        AchievementReward reward = Scene.Wait(AchievementsController.IncrementUserValueAndClaim("levels", 4));
         Assert.Equal(new[] { "pirate", "ninja" }, reward.Products.Select(p => p.ProductId));
         Assert.All(reward.Products, p => Assert.Equal(1, p.Quantity));
         Assert.NotNull(reward.User);
@@ -71,30 +70,20 @@ public class AchievementsTests
     [Fact]
     public void SetMultipleUserValuesAndSetUserValueAndClaimMultipleDoSoForEach() => Scene.Run(() =>
     {
-        Assert.True(Wait(AchievementsController.SetMultipleUserValues(new() { { "levels", 1 }, { "pirate", 2 }, { "nope", 1 } })));
-        Assert.False(Wait(AchievementsController.SetMultipleUserValues(new() { { "levels", 2 } })));
+        Assert.True(Scene.Wait(AchievementsController.SetMultipleUserValues(new() { { "levels", 1 }, { "pirate", 2 }, { "nope", 1 } })));
+        Assert.False(Scene.Wait(AchievementsController.SetMultipleUserValues(new() { { "levels", 2 } })));
         Scene.Relaunch();
-        Assert.Equal(2, Wait(AchievementsController.GetOne("levels")).UserValue);
-        AchievementReward reward = Wait(AchievementsController.SetUserValueAndClaimMultiple(new() { { "levels", 5 }, { "pirate", 3 } }));
+        Assert.Equal(2, Scene.Wait(AchievementsController.GetOne("levels")).UserValue);
+        AchievementReward reward = Scene.Wait(AchievementsController.SetUserValueAndClaimMultiple(new() { { "levels", 5 }, { "pirate", 3 } }));
         Assert.Equal("ninja", Assert.Single(reward.Products).ProductId); // pirate's threshold was passed before
         Scene.Relaunch();
-        Assert.Equal(3, Wait(AchievementsController.GetOne("pirate")).UserValue);
-        Assert.True(Wait(ShopController.GetCatalogue()).FindProduct("ninja").IsOwned);
+        Assert.Equal(3, Scene.Wait(AchievementsController.GetOne("pirate")).UserValue);
+        Assert.True(Scene.Wait(ShopController.GetCatalogue()).FindProduct("ninja").IsOwned);
     }, online: true);
 
     static void Catalogue(string achievements) =>
         File.WriteAllText(Path.Combine(Application.streamingAssetsPath, "achievements_catalogue.json"), "[{\"achievements\":" + achievements + "}]");
 
-    static T Wait<T>(IPromise<T> promise)
-    {
-        T value = default;
-        Exception error = null;
-        bool done = false;
-        promise.Then(v => { value = v; done = true; }).Catch(e => { error = e; done = true; });
-        Scene.Until(() => done);
-        if (error != null) ExceptionDispatchInfo.Throw(error);
-        return value;
-    }
 
-    static string Error<T>(IPromise<T> promise) => Assert.ThrowsAny<Exception>(() => Wait(promise)).Message;
+    static string Error<T>(IPromise<T> promise) => Assert.ThrowsAny<Exception>(() => Scene.Wait(promise)).Message;
 }

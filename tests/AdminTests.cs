@@ -1,4 +1,3 @@
-using System.Runtime.ExceptionServices;
 using AlreNor.Libs.JSON;
 using AlreNor.Services.DevTools.Cache;
 using AlreNor.Services.DevTools.Request;
@@ -19,11 +18,11 @@ public class AdminTests
         Assert.Equal("com.spider.jumpstick", ApplicationController.Application.AndroidAppId);
         File.Delete(Path.Combine(Application.streamingAssetsPath, "application.json"));
         Scene.Relaunch();
-        Assert.Equal("stickman-sling", Wait(ApplicationController.GetSelectedApplication()).Slug); // from the cache
+        Assert.Equal("stickman-sling", Scene.Wait(ApplicationController.GetSelectedApplication()).Slug); // from the cache
         ApplicationController.DeselectApplication();
         Assert.Null(ApplicationController.Application);
         Scene.Relaunch();
-        Assert.Equal("No application was selected", Assert.ThrowsAny<Exception>(() => Wait(ApplicationController.GetSelectedApplication())).Message);
+        Assert.Equal("No application was selected", Assert.ThrowsAny<Exception>(() => Scene.Wait(ApplicationController.GetSelectedApplication())).Message);
         Init(); // goes on without one
         Assert.Null(ApplicationController.Application);
     }, online: true);
@@ -36,12 +35,12 @@ public class AdminTests
         try
         {
             ApplicationController.DeselectApplication(); // no cache nor application.json: the slug is fetched
-            Wait(ApplicationController.Create("org-" + id, "Game " + id, "game-" + id));
+            Scene.Wait(ApplicationController.Create("org-" + id, "Game " + id, "game-" + id));
             Assert.Equal("game-" + id, ApplicationController.Application.Slug);
             Assert.Contains("app_name: \"Game " + id + "\"", File.ReadAllText("fastlane/Fastfile"));
             Assert.Contains("apple_id(\"build@madboxgames.example\")", File.ReadAllText("fastlane/Appfile"));
             Assert.Equal("Game " + id, Get("game-" + id, ENV.STAGE)["name"].AsString);
-            Assert.Equal("game-" + id, Assert.Single(Wait(MemberController.GetApplications())["org-" + id].Applications).Slug);
+            Assert.Equal("game-" + id, Assert.Single(Scene.Wait(MemberController.GetApplications())["org-" + id].Applications).Slug);
         }
         finally { Directory.SetCurrentDirectory(cwd); }
     }, online: true);
@@ -50,42 +49,42 @@ public class AdminTests
     public void UpdateApplicationSendsTheChangesAndPushesThemToPlayerSettingsCacheAndApplicationJson() => Scene.Run(() =>
     {
         string slug = "update-" + Guid.NewGuid().ToString("N"), file = Path.Combine(Application.streamingAssetsPath, "application.json");
-        Wait(RequestHandler.PostAsAdmin("/admin/application/create", new JSONObject { { "orgSlug", "org" }, { "name", "Old" }, { "appSlug", slug } }, false, false, null));
+        Scene.Wait(RequestHandler.PostAsAdmin("/admin/application/create", new JSONObject { { "orgSlug", "org" }, { "name", "Old" }, { "appSlug", slug } }, false, false, null));
         File.WriteAllText(file, File.ReadAllText(file).Replace("stickman-sling", slug));
-        JSONObject changes = Wait(ApplicationController.GetSelectedApplication()).ToJSON();
+        JSONObject changes = Scene.Wait(ApplicationController.GetSelectedApplication()).ToJSON();
         changes["name"] = "New";
         changes["versionNumber"] = "1.2.3";
         changes["buildNumber"] = 4;
-        Wait(ApplicationController.UpdateApplication(changes, null));
+        Scene.Wait(ApplicationController.UpdateApplication(changes, null));
         Assert.Equal(("New", "com.spider.jumpstick", "1.2.3", 1020304),
             (PlayerSettings.productName, PlayerSettings.applicationIdentifier, PlayerSettings.bundleVersion, PlayerSettings.Android.bundleVersionCode));
         Assert.Equal("1.2.3", Get(slug, ENV.PRODUCTION)["versionNumber"].AsString);
         Assert.Contains("\"New\"", File.ReadAllText(file));
         File.Delete(file);
         Scene.Relaunch();
-        Assert.Equal("New", Wait(ApplicationController.GetSelectedApplication()).Name); // from the cache
+        Assert.Equal("New", Scene.Wait(ApplicationController.GetSelectedApplication()).Name); // from the cache
     }, online: true);
 
     [Fact]
     public void MemberCreateLoginAndLogOutOpenAndCloseTheSessionOfEachEnvironment() => Scene.Run(() =>
     {
         string mail = Guid.NewGuid().ToString("N") + "@mail.example";
-        APIResponse created = Wait(MemberController.Create(mail, "secret", "Ann", "Lee"));
+        APIResponse created = Scene.Wait(MemberController.Create(mail, "secret", "Ann", "Lee"));
         Assert.Equal(created.Data["token"].AsString, MemberController.SESSIONS[ENV.PRODUCTION].Token);
         Assert.True(MemberController.IsSessionOpen() && MemberController.IsSessionOpen(ENV.STAGE));
-        Assert.Null(Wait(MemberController.Login(mail, "secret"))); // already open
+        Assert.Null(Scene.Wait(MemberController.Login(mail, "secret"))); // already open
         DataCache.CacheValue("PROBE", 1);
         MemberController.LogOut();
         Assert.False(MemberController.IsSessionOpen() || MemberController.IsSessionOpen(ENV.STAGE));
         Assert.Null(DataCache.GetValue("PROBE"));
-        Assert.NotNull(Wait(MemberController.Login(mail, "secret")));
+        Assert.NotNull(Scene.Wait(MemberController.Login(mail, "secret")));
         Assert.True(MemberController.IsSessionOpen() && MemberController.IsSessionOpen(ENV.STAGE));
     }, online: true);
 
     [Fact]
     public void AMemberSessionSurvivesARestartInItsOwnEnvironment() => Scene.Run(() =>
     {
-        Wait(MemberController.Create(Guid.NewGuid().ToString("N") + "@mail.example", "secret", "Ann", "Lee"));
+        Scene.Wait(MemberController.Create(Guid.NewGuid().ToString("N") + "@mail.example", "secret", "Ann", "Lee"));
         string stage = MemberController.SESSIONS[ENV.STAGE].Token, production = MemberController.SESSIONS[ENV.PRODUCTION].Token;
         Scene.Relaunch();
         Assert.Equal(stage, new MemberSession(ENV.STAGE).Token);
@@ -109,23 +108,12 @@ public class AdminTests
     });
 
     static JSONNode Get(string slug, ENV environment) =>
-        Wait(RequestHandler.PostAsAdmin("/admin/application/get", new JSONObject { { "appSlug", slug } }, false, false, null, environment)).Data["application"];
+        Scene.Wait(RequestHandler.PostAsAdmin("/admin/application/get", new JSONObject { { "appSlug", slug } }, false, false, null, environment)).Data["application"];
 
     static void Init()
     {
         bool done = false;
         ApplicationController.Init().Then(() => done = true);
         Scene.Until(() => done);
-    }
-
-    static T Wait<T>(IPromise<T> promise)
-    {
-        T value = default;
-        Exception error = null;
-        bool done = false;
-        promise.Then(v => { value = v; done = true; }).Catch(e => { error = e; done = true; });
-        Scene.Until(() => done);
-        if (error != null) ExceptionDispatchInfo.Throw(error);
-        return value;
     }
 }

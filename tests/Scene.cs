@@ -103,6 +103,18 @@ public static class Scene
         }
     }
 
+    /// <summary>Runs frames until the promise settles; gives its value or throws its error.</summary>
+    public static T Wait<T>(RSG.IPromise<T> promise)
+    {
+        T value = default;
+        Exception error = null;
+        bool done = false;
+        promise.Then(v => { value = v; done = true; }).Catch(e => { error = e; done = true; });
+        Until(() => done);
+        if (error != null) ExceptionDispatchInfo.Throw(error);
+        return value;
+    }
+
     /// <summary>Runs frames for that much simulated time.</summary>
     public static void Frames(float seconds)
     {
