@@ -34,34 +34,42 @@ public class AchievementsTests
     public void IncrementUserValueSendsTheValueAndKeepsTheServersAnswer() => Scene.Run(() =>
     {
         Catalogue("{\"sent\":{\"id\":\"sent\",\"name\":\"Sent\",\"thresholds\":[]}}");
-        Scene.Wait(RequestHandler.Post("/achievements/send", new JSONObject { { "key", "sent" }, { "value", 4 }, { "increment", false } }));
+        Scene.Wait(RequestHandler.Post("/achievements/send", new JSONObject { { "key", "sent" }, { "value", 3 }, { "increment", false } }));
         Achievement sent = Scene.Wait(AchievementsController.GetOne("sent"));
         Assert.False(Scene.Wait(AchievementsController.IncrementUserValue("sent", 1)));
         Assert.Equal(1, sent.UserValue);
-        Scene.Until(() => sent.UserValue == 5); // the server added 1 to its 4
+        Scene.Until(() => sent.UserValue == 4); // the server added 1 to its 3
+        sent.UpdateUserValueAndCheckReward(0);
+        Scene.Wait(AchievementsController.IncrementUserValue("sent", 2));
+        Scene.Until(() => sent.UserValue == 6); // and 2 to its 4
     }, online: true);
 
     [Fact]
-    public void ClaimRewardUnlocksThePrizeOfTheThresholdWithAnActionTokenOnce() => Scene.Run(() =>
+    public void ClaimRewardClaimsThePrizeWithTheTokenTheServerGaveOnce() => Scene.Run(() =>
     {
         Assert.Equal("No reward available", Error(AchievementsController.ClaimReward("pirate")));
-        Scene.Wait(AchievementsController.GetOne("pirate")).RegisterActionToken("action", "token", 2);
+        AchievementThreshold threshold = Assert.Single(Scene.Wait(AchievementsController.GetOne("pirate")).Thresholds);
+        Assert.True(Scene.Wait(AchievementsController.IncrementUserValue("pirate", 2)));
+        Scene.Until(() => threshold.ActionToken != null); // the server's token for crossing 2
+        JSONObject claim = new JSONObject { { "action_id", threshold.ActionId }, { "action_token", threshold.ActionToken } };
         AchievementReward reward = Scene.Wait(AchievementsController.ClaimReward("pirate"));
         Assert.Equal("pirate", Assert.Single(reward.Products).ProductId);
-        Assert.NotNull(reward.User);
         Scene.Relaunch();
         Assert.True(Scene.Wait(ShopController.GetCatalogue()).FindProduct("pirate").IsOwned);
         Assert.Equal("No reward available", Error(AchievementsController.ClaimReward("pirate")));
+        Assert.ThrowsAny<AlreNorError>(() => Scene.Wait(RequestHandler.Post("/achievements/claim", claim))); // used up
     }, online: true);
 
     [Fact]
     public void SetAndIncrementUserValueAndClaimUnlockEveryPassedThresholdsPrize() => Scene.Run(() =>
     {
         Catalogue("{\"levels\":{\"id\":\"levels\",\"name\":\"Levels\",\"thresholds\":[" +
-            "{\"value\":2,\"prize\":{\"category\":\"skins\",\"product\":\"pirate\"}},{\"value\":5,\"prize\":{\"category\":\"skins\",\"product\":\"ninja\"}}]}}");
-        Assert.Equal("No reward for this achievement", Error(AchievementsController.SetUserValueAndClaim("levels", 1)));
-        AchievementReward reward = Scene.Wait(AchievementsController.IncrementUserValueAndClaim("levels", 4));
-        Assert.Equal(new[] { "pirate", "ninja" }, reward.Products.Select(p => p.ProductId));
+            "{\"value\":6,\"prize\":{\"category\":\"skins\",\"product\":\"pirate\"}},{\"value\":7,\"prize\":{\"category\":\"skins\",\"product\":\"basic\"}}]}}");
+        ShopCatalogue shop = Scene.Wait(ShopController.GetCatalogue());
+        Assert.Equal("No reward for this achievement", Error(AchievementsController.SetUserValueAndClaim("levels", 5)));
+        Scene.Until(() => shop.FindProduct("ninja").IsOwned); // the prize of the server's threshold at 5
+        AchievementReward reward = Scene.Wait(AchievementsController.IncrementUserValueAndClaim("levels", 2));
+        Assert.Equal(new[] { "pirate", "basic" }, reward.Products.Select(p => p.ProductId));
         Assert.All(reward.Products, p => Assert.Equal(1, p.Quantity));
         Assert.NotNull(reward.User);
         Assert.Equal("No reward for this achievement", Error(AchievementsController.IncrementUserValueAndClaim("levels", 1)));

@@ -38,7 +38,7 @@ public class AdminTests
             Scene.Wait(ApplicationController.Create("org-" + id, "Game " + id, "game-" + id));
             Assert.Equal("game-" + id, ApplicationController.Application.Slug);
             Assert.Contains("app_name: \"Game " + id + "\"", File.ReadAllText("fastlane/Fastfile"));
-            Assert.Contains("apple_id(\"build@madboxgames.example\")", File.ReadAllText("fastlane/Appfile"));
+            Assert.Contains("app_identifier(\"com.org-" + id + ".game-" + id + "\")\napple_id(\"build@madboxgames.example\")", File.ReadAllText("fastlane/Appfile"));
             Assert.Equal("Game " + id, Get("game-" + id, ENV.STAGE)["name"].AsString);
             Assert.Equal("game-" + id, Assert.Single(Scene.Wait(MemberController.GetApplications())["org-" + id].Applications).Slug);
         }

@@ -67,6 +67,7 @@ public static class Scene
         File.WriteAllText(settings, File.ReadAllText(settings).Replace("127.0.0.1:5080", "127.0.0.1:" + (online ? Server.Port : ClosedPort())));
         Application.streamingAssetsPath = assets;
         Application.persistentDataPath = Path.Combine(dir, "PersistentData");
+        SystemInfo.deviceUniqueIdentifier = Path.GetFileName(dir);
         Relaunch();
     }
 

@@ -1,6 +1,7 @@
 // Stand-in for the maker's game server (GamingCloud API, not available here): an in-memory HTTP server on 127.0.0.1.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -18,7 +19,6 @@ public class GameServer : IDisposable
     {
         public readonly int Code;
         public ApiError(int code, string message) : base(message) { Code = code; }
-        public string Status => Code == 404 ? "NOT_FOUND" : Code == 401 ? "UNAUTHORIZED" : "BAD_REQUEST";
     }
 
     private class Member { public int Id; public string Password, Token; }
@@ -32,6 +32,7 @@ public class GameServer : IDisposable
     private readonly Dictionary<string, JsonObject> orgs = new Dictionary<string, JsonObject>(), apps = new Dictionary<string, JsonObject>();
     private readonly Dictionary<string, JsonNode> achievements = new Dictionary<string, JsonNode>();
     private readonly Dictionary<string, long> owned = new Dictionary<string, long>();
+    private readonly Dictionary<string, (string Token, JsonNode Prize)> actionTokens = new Dictionary<string, (string, JsonNode)>();
     private readonly Dictionary<string, string> activated = new Dictionary<string, string>();
     private readonly Dictionary<string, GameServer> stores = new Dictionary<string, GameServer>();
     private HttpListener listener;
@@ -50,6 +51,14 @@ public class GameServer : IDisposable
             probe.Stop();
         }
         Port = port;
+        // It knows the application that its assets ship, as it knows their catalogues.
+        var known = Path.Combine(assets, "application.json");
+        if (!File.Exists(known)) return;
+        foreach (var app in JsonNode.Parse(File.ReadAllText(known)).AsArray().OfType<JsonObject>())
+        {
+            apps[(string)app["slug"]] = app;
+            Org((string)app["orgSlug"]);
+        }
     }
 
     public void Start()
@@ -111,7 +120,7 @@ public class GameServer : IDisposable
         {
             var a = e as ApiError ?? new ApiError(400, e.Message);
             code = a.Code;
-            body = new JsonObject { ["error"] = new JsonObject { ["status"] = a.Status, ["message"] = a.Message } };
+            body = new JsonObject { ["error"] = new JsonObject { ["message"] = a.Message } };
         }
         Send(ctx, code, "application/json", Encoding.UTF8.GetBytes(body.ToJsonString(Relaxed)));
     }
@@ -177,11 +186,39 @@ public class GameServer : IDisposable
         return string.IsNullOrEmpty(Str(f, key)) ? throw new ApiError(400, "Missing field " + key) : f[key];
     }
 
-    private static double Num(JsonNode n) { return n is JsonValue v && v.TryGetValue<double>(out var d) ? d : 0; }
-
-    private static JsonObject Claimed(JsonObject achieved)
+    private static double Num(JsonNode n)
     {
-        return new JsonObject { ["achievements"] = achieved, ["products"] = new JsonArray(), ["profile"] = new JsonObject() };
+        return n is JsonValue && double.TryParse(n.ToJsonString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : 0;
+    }
+
+    private static JsonObject Profile(string device) { return new JsonObject { ["id"] = device }; }
+
+    // Adds a quantity of a product to what the device owns; gives the product with its owned quantity.
+    private JsonObject Unlock(string device, string category, string product, long quantity)
+    {
+        var key = device + "\n" + category + "\n" + product;
+        owned.TryGetValue(key, out var total);
+        owned[key] = total += quantity;
+        return new JsonObject { ["id"] = product, ["quantity"] = total };
+    }
+
+    // The thresholds of the achievement in the catalogue that a value going from old to now crosses.
+    private List<JsonNode> Crossed(string key, double old, double now)
+    {
+        var thresholds = Catalogue("achievements_catalogue.json")?["achievements"]?[key]?["thresholds"] as JsonArray ?? new JsonArray();
+        return thresholds.Where(t => old < Num(t?["value"]) && Num(t?["value"]) <= now).ToList();
+    }
+
+    // The prizes, now owned by the device.
+    private JsonArray Prizes(string device, IEnumerable<JsonNode> prizes)
+    {
+        return new JsonArray(prizes.OfType<JsonObject>().Select(p => (JsonNode)Unlock(device,
+            (string)p["category"], (string)p["product"], p["quantity"] == null ? 1 : (long)Num(p["quantity"]))).ToArray());
+    }
+
+    private JsonObject Claimed(string device, JsonObject achieved, IEnumerable<JsonNode> thresholds)
+    {
+        return new JsonObject { ["achievements"] = achieved, ["products"] = Prizes(device, thresholds.Select(t => t["prize"])), ["profile"] = Profile(device) };
     }
 
     private JsonNode Route(string path, Form f)
@@ -229,9 +266,7 @@ public class GameServer : IDisposable
                 var slug = Str(f, "appSlug");
                 if (string.IsNullOrEmpty(slug)) slug = name.ToLowerInvariant().Replace(' ', '-');
                 if (apps.ContainsKey(slug)) throw new ApiError(400, "Application already exists");
-                var app = apps[slug] = new JsonObject();
-                foreach (var k in AppFields) app[k] = "";
-                app["name"] = name; app["slug"] = slug; app["orgSlug"] = Need(f, "orgSlug"); app["modules"] = new JsonObject();
+                var app = apps[slug] = new JsonObject { ["name"] = name, ["slug"] = slug, ["orgSlug"] = Need(f, "orgSlug") };
                 Org((string)app["orgSlug"]);
                 return new JsonObject { ["appSlug"] = slug };
             }
@@ -240,24 +275,47 @@ public class GameServer : IDisposable
             {
                 var key = Need(f, "key");
                 var value = Json(f, "value");
-                if (path == "/achievements/send" && string.Equals(Str(f, "increment"), "true", StringComparison.OrdinalIgnoreCase) && achievements.TryGetValue(device + "\n" + key, out var old))
+                achievements.TryGetValue(device + "\n" + key, out var old);
+                if (path == "/achievements/send" && string.Equals(Str(f, "increment"), "true", StringComparison.OrdinalIgnoreCase))
                 {
                     var sum = Num(old) + Num(value);
                     value = sum == Math.Floor(sum) ? JsonValue.Create((long)sum) : JsonValue.Create(sum);
                 }
+                var crossed = Crossed(key, Num(old), Num(value));
                 achievements[device + "\n" + key] = value;
                 var sent = new JsonObject { [key] = value?.DeepClone() };
-                return path == "/achievements/send" ? new JsonObject { ["achievements"] = sent, ["action_tokens"] = new JsonArray() } : Claimed(sent);
+                if (path != "/achievements/send") return Claimed(device, sent, crossed);
+                // One token per crossed threshold, claimed later with /achievements/claim.
+                var tokens = new JsonArray();
+                foreach (var threshold in crossed)
+                {
+                    var id = key + "/" + Num(threshold["value"]).ToString(CultureInfo.InvariantCulture);
+                    var token = Guid.NewGuid().ToString();
+                    actionTokens[device + "\n" + id] = (token, threshold["prize"]);
+                    tokens.Add(new JsonObject { ["action_id"] = id, ["action_token"] = token, ["data"] = new JsonObject { ["threshold"] = threshold["value"].DeepClone() } });
+                }
+                return new JsonObject { ["achievements"] = sent, ["action_tokens"] = tokens };
             }
             case "/achievements/send/multiple":
             case "/achievements/send/claim/multiple":
             {
                 if (!(Json(f, "data") is JsonObject data)) throw new ApiError(400, "Field data must be a JSON object");
-                foreach (var kv in data) achievements[device + "\n" + kv.Key] = kv.Value?.DeepClone();
-                return path.Contains("claim") ? Claimed(data) : new JsonObject { ["achievements"] = data };
+                var crossed = new List<JsonNode>();
+                foreach (var kv in data)
+                {
+                    achievements.TryGetValue(device + "\n" + kv.Key, out var old);
+                    crossed.AddRange(Crossed(kv.Key, Num(old), Num(kv.Value)));
+                    achievements[device + "\n" + kv.Key] = kv.Value?.DeepClone();
+                }
+                return path.Contains("claim") ? Claimed(device, data, crossed) : new JsonObject { ["achievements"] = data };
             }
             case "/achievements/claim":
-                return new JsonObject { ["products"] = new JsonArray(), ["profile"] = new JsonObject() };
+            {
+                var id = device + "\n" + Str(f, "action_id");
+                if (!actionTokens.TryGetValue(id, out var held) || held.Token != Str(f, "action_token")) throw new ApiError(400, "Unknown or used action token");
+                actionTokens.Remove(id);
+                return new JsonObject { ["products"] = Prizes(device, new[] { held.Prize }), ["profile"] = Profile(device) };
+            }
             case "/signed/ads/reward/video/create":
                 return new JsonObject { ["action_token"] = new JsonObject { ["action_id"] = Json(f, "action_id"), ["action_token"] = Guid.NewGuid().ToString() } };
             case "/shop/catalogue/get":
@@ -265,17 +323,12 @@ public class GameServer : IDisposable
             case "/achievements/catalogue/get":
                 return new JsonObject { ["catalogue"] = Catalogue("achievements_catalogue.json") };
             case "/shop/product/unlock":
-            {
-                var key = device + "\n" + Str(f, "categoryId") + "\n" + Need(f, "productId");
-                owned.TryGetValue(key, out var total);
-                owned[key] = total += f.ContainsKey("quantity") ? (long)Num(Json(f, "quantity")) : 1;
-                return new JsonObject { ["product"] = new JsonObject { ["id"] = Json(f, "productId"), ["quantity"] = total } };
-            }
+                return new JsonObject { ["product"] = Unlock(device, Str(f, "categoryId"), Need(f, "productId"), f.ContainsKey("quantity") ? (long)Num(Json(f, "quantity")) : 1) };
             case "/shop/product/activate":
                 activated[device + "\n" + Str(f, "categoryId")] = Need(f, "productId");
                 return new JsonObject { ["product"] = new JsonObject { ["id"] = Json(f, "productId"), ["activated"] = true } };
             case "/profile/get":
-                return new JsonObject { ["profile"] = new JsonObject { ["id"] = device } };
+                return new JsonObject { ["profile"] = Profile(device) };
         }
         throw new ApiError(404, "Unknown route " + path);
     }

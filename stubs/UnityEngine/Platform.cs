@@ -72,7 +72,7 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        public static string deviceUniqueIdentifier { get; } =
+        public static string deviceUniqueIdentifier { get; set; } =
             Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(Environment.MachineName))).ToLowerInvariant();
     }
 

@@ -4,19 +4,13 @@ namespace AlreNor.Services.DevTools.Request
 {
     public enum ERROR_STATUS
     {
-        UNKNOWN_ERROR,
-        BAD_REQUEST,
-        UNAUTHORIZED,
-        NOT_FOUND
+        UNKNOWN_ERROR
     }
 
     public class AlreNorError : Exception
     {
-        public ERROR_STATUS Status { get; private set; }
-
         public AlreNorError(ERROR_STATUS status, string message) : base(message)
         {
-            Status = status;
         }
     }
 }

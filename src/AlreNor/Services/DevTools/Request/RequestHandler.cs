@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using AlreNor.Libs.JSON;
 using AlreNor.Services.GamingCloud;
@@ -11,7 +10,7 @@ namespace AlreNor.Services.DevTools.Request
     /// <summary>
     /// Posts to the server that WorkspaceSettings names for the environment. Every request carries
     /// the device id, the selected application's slug when asked, and the member session for admin
-    /// calls. A server answer is {"data": {...}} or {"error": {"status", "message"}}.
+    /// calls. A server answer is {"data": {...}} or {"error": {"message"}}.
     /// </summary>
     public static class RequestHandler
     {
@@ -84,13 +83,8 @@ namespace AlreNor.Services.DevTools.Request
                 if (json == null || json["error"] != null || json["data"] == null)
                 {
                     JSONNode error = json == null ? null : json["error"];
-                    ERROR_STATUS status;
-                    if (error == null || !Enum.TryParse(error["status"].AsString, out status))
-                    {
-                        status = ERROR_STATUS.UNKNOWN_ERROR;
-                    }
                     string message = error == null ? "Invalid answer from " + route : error["message"].AsString;
-                    return Promise<APIResponse>.Rejected(new AlreNorError(status, message));
+                    return Promise<APIResponse>.Rejected(new AlreNorError(ERROR_STATUS.UNKNOWN_ERROR, message));
                 }
                 return Promise<APIResponse>.Resolved(new APIResponse(json["data"].AsObject));
             });
