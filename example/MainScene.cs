@@ -30,19 +30,18 @@ public class MainScene
         // UI first, deactivated until its turn, so the managers can point at it.
         scene.canvas = Root("Canvas");
         scene.mainMenu = Child("MainMenu", scene.canvas);
-        Child("PlayButton", scene.mainMenu).AddComponent<Button>();
         GameObject noAds = Child("NoAds", scene.mainMenu);
-        noAds.AddComponent<Button>();
-        Child("ShopButton", scene.mainMenu).AddComponent<Button>();
+        Button noAdsButton = noAds.AddComponent<Button>();
+        Button shopButton = Child("ShopButton", scene.mainMenu).AddComponent<Button>();
         Child("LevelNumerText", scene.mainMenu).AddComponent<TextMeshProUGUI>();
-        scene.mainMenu.transform.GetChild(3).gameObject.AddComponent<TextLevelSetter>();
+        scene.mainMenu.transform.GetChild(2).gameObject.AddComponent<TextLevelSetter>();
         scene.mainMenu.SetActive(false);
 
         scene.shopScreen = Child("ShopScreen", scene.canvas);
         scene.shopScreen.AddComponent<Animator>();
         scene.shopScreen.AddComponent<ShopThemeEnabler>();
         GameObject shopNoAds = Child("ShopNoAds", scene.shopScreen);
-        shopNoAds.AddComponent<Button>();
+        Button shopNoAdsButton = shopNoAds.AddComponent<Button>();
         scene.shopScreen.SetActive(false);
 
         GameObject skipButton = Child("SkipButton", scene.canvas);
@@ -57,6 +56,7 @@ public class MainScene
         popup.CloseButton = Child("Close", scene.gdprPopup).AddComponent<Button>();
         popup.PrivacyButton = Child("Privacy", scene.gdprPopup).AddComponent<Button>();
         popup.Animator = scene.gdprPopup.AddComponent<Animator>();
+        scene.gdprPopup.SetActive(false); // a template: AdsCenter shows a copy of it
 
         // Prefabs: kept under an inactive holder, as assets are outside the scene.
         GameObject prefabs = Root("Prefabs");
@@ -72,6 +72,8 @@ public class MainScene
         scene.adsManager.noAdsButtons = new[] { noAds, shopNoAds };
         scene.adsManager.gdprPopup = popup;
         scene.adsManager.displays = new[] { DisplayType.None, DisplayType.PopupRate, DisplayType.Interstitial };
+        noAdsButton.onClick.AddListener(scene.adsManager.buyNoAdsNoPromise);
+        shopNoAdsButton.onClick.AddListener(scene.adsManager.buyNoAdsNoPromise);
 
         GameObject mopubRoot = Root("MoPubProvider");
         MoPubProvider mopub = mopubRoot.AddComponent<MoPubProvider>();
@@ -88,6 +90,7 @@ public class MainScene
         gameManager.patcher = managers.AddComponent<Patcher>();
         gameManager.uiManager = managers.AddComponent<UIManager>();
         gameManager.uiManager.shopScreen = scene.shopScreen;
+        shopButton.onClick.AddListener(gameManager.uiManager.GoToShop);
 
         ColorChanger colors = gameManager.colorChanger = managers.AddComponent<ColorChanger>();
         colors.levelColors = new List<LevelColors> { Colors(0.2f), Colors(0.6f) };
@@ -110,7 +113,7 @@ public class MainScene
         shop.titleTextValues = new[] { "Level skins", "Rewarded skins" };
         shop.descriptionText = Child("Description", scene.shopScreen).AddComponent<TextMeshProUGUI>();
         shop.watchAdButton = Child("WatchAd", scene.shopScreen);
-        shop.watchAdButton.AddComponent<Button>();
+        shop.watchAdButton.AddComponent<Button>().onClick.AddListener(shop.WatchRewarded);
 
         scene.splash = Child("Splash", scene.canvas);
         scene.splash.AddComponent<SplashManager>().mainMenu = scene.mainMenu;

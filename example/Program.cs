@@ -22,7 +22,7 @@ public static class Program
         ShopManager shop = scene.gameManager.shopManager;
         Console.WriteLine();
         Console.WriteLine("Screens shown: " + string.Join(", ", Enumerable.Range(0, scene.canvas.transform.childCount)
-            .Select(i => scene.canvas.transform.GetChild(i).gameObject).Where(g => g.activeSelf && g != scene.gdprPopup).Select(g => g.name)));
+            .Select(i => scene.canvas.transform.GetChild(i).gameObject).Where(g => g.activeSelf).Select(g => g.name)));
         Console.WriteLine("Skins in the shop: " + string.Join(", ", (shop.skins ?? new System.Collections.Generic.List<Skin>())
             .Select(s => s.name + " (" + s.GetType() + (s.product.IsOwned ? ", owned" : "") + ")")));
         Console.WriteLine("Shop cells: " + shop.levelPlayerCellHolder.childCount + " level, " + shop.rewardedPlayerCellHolder.childCount + " rewarded");

@@ -17,6 +17,7 @@ public class AdsTests
     {
         FB.LoggedEvents.Clear();
         MainScene scene = Scene.Launch();
+        Assert.Equal(1, PopupsShown(scene));
         GDPRPopup popup = Popup();
         IPromise<bool> answer = AdsCenter.Instance.ShowGDPRPopUp();
         popup.AcceptButton.onClick.Invoke();
@@ -33,7 +34,7 @@ public class AdsTests
         // A later start: consent is known, no popup until the player asks for it.
         Scene.Relaunch();
         scene = Scene.Launch();
-        Assert.Null(Popup());
+        Assert.Equal(0, PopupsShown(scene));
         scene.adsManager.ShowGDPRPopup();
         Scene.Frames(0.3f);
         Assert.NotNull(Popup());
@@ -163,7 +164,7 @@ public class AdsTests
     public void NoAdsPurchaseUnpaidFailsGivesTheButtonsBackAndSavesNothing() => Scene.Run(() =>
     {
         AdsManager ads = Scene.Launch().adsManager;
-        ads.buyNoAdsNoPromise();
+        Scene.Tap("NoAds");
         Assert.All(ads.noAdsButtons, b => Assert.True(b.GetComponent<Button>().interactable));
         Assert.False(ads.hasNoAds);
         Scene.Relaunch();
@@ -181,7 +182,7 @@ public class AdsTests
         {
             AdsManager ads = Scene.Launch().adsManager;
             GameObject[] buttons = ads.noAdsButtons;
-            ads.buyNoAdsNoPromise();
+            Scene.Tap("NoAds");
             Assert.All(buttons, b => Assert.False(b.GetComponent<Button>().interactable));
             Scene.Frames(0.1f);
             Assert.True(ads.hasNoAds);
@@ -247,6 +248,9 @@ public class AdsTests
         FB.LoggedEvents.Any(e => e.Name == name && (param == null || e.Parameters.TryGetValue("name", out object v) && (string)v == param));
 
     private static GDPRPopup Popup() => GameObject.Find("GDPRPopup(Clone)")?.GetComponent<GDPRPopup>();
+
+    private static int PopupsShown(MainScene scene) => Enumerable.Range(0, scene.canvas.transform.childCount)
+        .Count(i => scene.canvas.transform.GetChild(i).gameObject.activeInHierarchy && scene.canvas.transform.GetChild(i).GetComponent<GDPRPopup>() != null);
 
     private static void After(float seconds) => Scene.Until(() => Time.realtimeSinceStartup > seconds);
 }

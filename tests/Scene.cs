@@ -9,6 +9,7 @@ using AlreNor.Services.GamingCloud;
 using AlreNor.Services.MetaGame.Achievements.Model;
 using AlreNor.Services.MetaGame.Shop;
 using UnityEngine;
+using UnityEngine.UI;
 using Application = UnityEngine.Application;
 
 /// <summary>
@@ -92,6 +93,9 @@ public static class Scene
         Until(() => scene.splash == null);
         return scene;
     }
+
+    /// <summary>Taps the button of the shown GameObject with that name, as a player would.</summary>
+    public static void Tap(string name) => GameObject.Find(name).GetComponent<Button>().onClick.Invoke();
 
     /// <summary>Runs frames (1/30 s each) until the condition holds; fails after 20 s of real time.</summary>
     public static void Until(Func<bool> condition)

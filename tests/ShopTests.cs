@@ -26,7 +26,7 @@ public class ShopTests
         Animators(pirate, out _, out RuntimeAnimatorController pirateDance);
 
         // In the open shop, a tap on an unowned rewarded skin previews it with the watch-ad button only.
-        scene.gameManager.uiManager.GoToShop();
+        Scene.Tap("ShopButton");
         pirate.cell.GetComponent<Button>().onClick.Invoke();
         Assert.Equal("Watch 2 videos", shop.descriptionText.text);
         Assert.Same(pirateDance, shop.shopAnimator.runtimeAnimatorController);
@@ -69,21 +69,21 @@ public class ShopTests
         ShopManager shop = scene.gameManager.shopManager;
         Skin pirate = shop.GetSkinWithId("pirate");
         Assert.Equal("2", pirate.cell.adUnlockText.text);
-        scene.gameManager.uiManager.GoToShop();
+        Scene.Tap("ShopButton");
         pirate.cell.GetComponent<Button>().onClick.Invoke();
 
         // A disabled shop gets no reward.
         shop.enabled = false;
-        shop.WatchRewarded();
+        Scene.Tap("WatchAd");
         Scene.Frames(0.3f);
         Assert.Equal(0, pirate.achievement.Achievement.UserValue);
         shop.enabled = true;
 
-        shop.WatchRewarded();
+        Scene.Tap("WatchAd");
         Assert.Equal(2, GalriTraUtils.THIS._videoType);
         Scene.Until(() => pirate.cell.adUnlockText.text == "1");
         Assert.False(pirate.product.IsOwned);
-        shop.WatchRewarded();
+        Scene.Tap("WatchAd");
         Scene.Until(() => shop.selected == pirate);
         Assert.True(pirate.product.IsOwned);
         Assert.Equal("2/3", shop.nbUnlockedText.text);
@@ -148,7 +148,7 @@ public class ShopTests
         // The shop shows colours 0 and the selected skin; closing it brings the selected colours back.
         colors.SetLevelColor(1);
         scene.gameManager.shopManager.descriptionText.text = "stale";
-        scene.gameManager.uiManager.GoToShop();
+        Scene.Tap("ShopButton");
         Assert.All(Applied(colors), c => Assert.Equal(dark, c));
         Assert.Same(scene.gameManager.shopManager.selected, scene.gameManager.shopManager.previewSkin);
         Assert.Equal(string.Empty, scene.gameManager.shopManager.descriptionText.text);

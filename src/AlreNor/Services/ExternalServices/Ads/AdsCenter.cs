@@ -493,6 +493,7 @@ namespace AlreNor.Services.ExternalServices.Ads
 
 					GDPREvents.SendGDPRPopupShowEvent(true);
 					var popUp = UnityEngine.Object.Instantiate(GDPRPopup, GDPRCanvas);
+					popUp.gameObject.SetActive(true);
 					return popUp.GetCallBack();
 				}
 
