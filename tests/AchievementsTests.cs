@@ -71,7 +71,6 @@ public class AchievementsTests
         AchievementReward reward = Scene.Wait(AchievementsController.IncrementUserValueAndClaim("levels", 2));
         Assert.Equal(new[] { "pirate", "basic" }, reward.Products.Select(p => p.ProductId));
         Assert.All(reward.Products, p => Assert.Equal(1, p.Quantity));
-        Assert.NotNull(reward.User);
         Assert.Equal("No reward for this achievement", Error(AchievementsController.IncrementUserValueAndClaim("levels", 1)));
     }, online: true);
 

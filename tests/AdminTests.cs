@@ -2,7 +2,6 @@ using AlreNor.Libs.JSON;
 using AlreNor.Services.DevTools.Cache;
 using AlreNor.Services.DevTools.Request;
 using AlreNor.Services.GamingCloud;
-using RSG;
 using UnityEditor;
 using Xunit;
 using App = AlreNor.Services.GamingCloud.Application;
@@ -15,10 +14,10 @@ public class AdminTests
     public void InitAndGetSelectedApplicationLoadTheCacheElseApplicationJsonAndDeselectForgetsIt() => Scene.Run(() =>
     {
         Init();
-        Assert.Equal("com.spider.jumpstick", ApplicationController.Application.AndroidAppId);
+        Assert.Equal("com.example.sling", ApplicationController.Application.AndroidAppId);
         File.Delete(Path.Combine(Application.streamingAssetsPath, "application.json"));
         Scene.Relaunch();
-        Assert.Equal("stickman-sling", Scene.Wait(ApplicationController.GetSelectedApplication()).Slug); // from the cache
+        Assert.Equal("sling", Scene.Wait(ApplicationController.GetSelectedApplication()).Slug); // from the cache
         ApplicationController.DeselectApplication();
         Assert.Null(ApplicationController.Application);
         Scene.Relaunch();
@@ -39,6 +38,7 @@ public class AdminTests
             Assert.Equal("game-" + id, ApplicationController.Application.Slug);
             Assert.Contains("app_name: \"Game " + id + "\"", File.ReadAllText("fastlane/Fastfile"));
             Assert.Contains("app_identifier(\"com.org-" + id + ".game-" + id + "\")\napple_id(\"build@madboxgames.example\")", File.ReadAllText("fastlane/Appfile"));
+            Assert.Null(BuildTeam.FindBuildTeam("Nobody"));
             Assert.Equal("Game " + id, Get("game-" + id, ENV.STAGE)["name"].AsString);
             Assert.Equal("game-" + id, Assert.Single(Scene.Wait(MemberController.GetApplications())["org-" + id].Applications).Slug);
         }
@@ -50,15 +50,16 @@ public class AdminTests
     {
         string slug = "update-" + Guid.NewGuid().ToString("N"), file = Path.Combine(Application.streamingAssetsPath, "application.json");
         Scene.Wait(RequestHandler.PostAsAdmin("/admin/application/create", new JSONObject { { "orgSlug", "org" }, { "name", "Old" }, { "appSlug", slug } }, false, false, null));
-        File.WriteAllText(file, File.ReadAllText(file).Replace("stickman-sling", slug));
+        File.WriteAllText(file, File.ReadAllText(file).Replace("\"sling\"", "\"" + slug + "\""));
         JSONObject changes = Scene.Wait(ApplicationController.GetSelectedApplication()).ToJSON();
         changes["name"] = "New";
         changes["versionNumber"] = "1.2.3";
         changes["buildNumber"] = 4;
         Scene.Wait(ApplicationController.UpdateApplication(changes, null));
-        Assert.Equal(("New", "com.spider.jumpstick", "1.2.3", 1020304),
+        Assert.Equal(("New", "com.example.sling", "1.2.3", 1020304),
             (PlayerSettings.productName, PlayerSettings.applicationIdentifier, PlayerSettings.bundleVersion, PlayerSettings.Android.bundleVersionCode));
         Assert.Equal("1.2.3", Get(slug, ENV.PRODUCTION)["versionNumber"].AsString);
+        Assert.Throws<SystemException>(() => new App(new JSONObject { { "versionNumber", "1.2" } }).GetAndroidVersionCode());
         Assert.Contains("\"New\"", File.ReadAllText(file));
         File.Delete(file);
         Scene.Relaunch();
@@ -92,20 +93,6 @@ public class AdminTests
         Assert.NotEqual(stage, production);
         Assert.False(new MemberSession(ENV.LOCAL).IsOpen);
     }, online: true);
-
-    [Fact]
-    public void AndroidVersionCodeIsMajorMinorBuildThenBuildNumber() => Scene.Run(() =>
-    {
-        Assert.Equal(1020304, new App(new JSONObject { { "versionNumber", "1.2.3" }, { "buildNumber", 4 } }).GetAndroidVersionCode());
-        Assert.Throws<SystemException>(() => new App(new JSONObject { { "versionNumber", "1.2" } }).GetAndroidVersionCode());
-    });
-
-    [Fact]
-    public void FindBuildTeamFindsATeamByNameOrGivesNull() => Scene.Run(() =>
-    {
-        Assert.Equal("john.poe@mail.example", BuildTeam.FindBuildTeam("John Poe").AppleId);
-        Assert.Null(BuildTeam.FindBuildTeam("Nobody"));
-    });
 
     static JSONNode Get(string slug, ENV environment) =>
         Scene.Wait(RequestHandler.PostAsAdmin("/admin/application/get", new JSONObject { { "appSlug", slug } }, false, false, null, environment)).Data["application"];

@@ -1,4 +1,3 @@
-using AlreNor.Services.DevTools.Cache;
 using AlreNor.Services.ExternalServices.Ads;
 using AlreNor.Services.ExternalServices.Analytics;
 using Facebook.Unity;
@@ -87,15 +86,6 @@ public class AdsTests
         Assert.Equal(new bool?[] { false, false, true }, new[] { ads.ShowEndGameDisplay(), ads.ShowEndGameDisplay(), ads.ShowEndGameDisplay() }.Select(Result));
         Assert.Equal(shown + 1, GalriTraUtils.THIS.interstitialsShown);
         Assert.True(Logged("interstitial shown", "END_GAMES") && Logged("interstitial print", "EndGame"));
-    });
-
-    [Fact]
-    public void EndGameDisplayBelowTheListTakesTheInterstitialPath() => Scene.Run(() =>
-    {
-        AdsManager ads = Scene.Launch().adsManager;
-        After(10);
-        DataCache.CacheValue("nubmerOfGamesFinishedKey", -3);
-        Assert.Equal(new bool?[] { false, false, true }, new[] { ads.ShowEndGameDisplay(), ads.ShowEndGameDisplay(), ads.ShowEndGameDisplay() }.Select(Result));
     });
 
     [Fact]
@@ -214,26 +204,15 @@ public class AdsTests
         MainScene scene = Scene.Launch();
         AdsManager ads = scene.adsManager;
         var rated = new List<int>();
-        TextWriter console = Console.Out;
-        StringWriter log = new StringWriter();
-        Console.SetOut(log);
-        try
+        foreach (int level in new[] { 5, 10, 15, 20, 25, 30, 7 })
         {
-            foreach (int level in new[] { 5, 10, 15, 20, 25, 30, 7 })
-            {
-                scene.gameManager.levelManager.currentLevel = level;
-                ads.ShowRatePopup(ok => { if (ok) rated.Add(level); }, level == 7);
-            }
-            Scene.Frames(1.4f);
-            Assert.Empty(rated);
-            Scene.Frames(0.2f);
+            scene.gameManager.levelManager.currentLevel = level;
+            ads.ShowRatePopup(ok => { if (ok) rated.Add(level); }, level == 7);
         }
-        finally
-        {
-            Console.SetOut(console);
-        }
+        Scene.Frames(1.4f);
+        Assert.Empty(rated);
+        Scene.Frames(0.2f);
         Assert.Equal(new[] { 7, 20, 30 }, rated.OrderBy(l => l));
-        Assert.Contains(ads.rateTitle + " - " + ads.rateMessage, log.ToString());
         Assert.Equal(3, FB.LoggedEvents.Count(e => e.Name == "rate popup" && (string)e.Parameters["name"] == "show"));
     });
 

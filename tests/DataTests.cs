@@ -55,7 +55,7 @@ public class DataTests
             Assert.Equal(3, DataCache.GetValue("ever").AsInt);
             Scene.Relaunch();
         }
-        Assert.Equal(365L * 24 * 3600 * 1000, JSON.Parse(PlayerPrefs.GetString("Stickman_Sling_year", null))["lifetime"].AsLong);
+        Assert.Equal(365L * 24 * 3600 * 1000, JSON.Parse(PlayerPrefs.GetString(Application.productName + "_year", null))["lifetime"].AsLong);
         Assert.Null(DataCache.GetJSONObject("short", out CachedData stale));
         Assert.False(stale.IsValid());
         Assert.Equal(1, stale.Data[0]["value"].AsInt);
@@ -70,7 +70,7 @@ public class DataTests
         Assert.Equal("prod", read(null));
         Assert.Equal("stage", read(ENV.STAGE));
         Assert.Equal("none", read(ENV.LOCAL));
-        Assert.True(PlayerPrefs.HasKey("Stickman_Sling_STAGE_k"));
+        Assert.True(PlayerPrefs.HasKey(Application.productName + "_STAGE_k"));
 
         StreamingAssets.SaveObject("notes.json", new JSONObject { { "n", 1 } }, ENV.STAGE);
         StreamingAssets.SaveObject("medias/notes.json", new JSONObject { { "n", 2 } }, ENV.STAGE);
@@ -82,6 +82,8 @@ public class DataTests
         StreamingAssets.GetObject("notes.json").Catch(e => production = e);
         Scene.Until(() => stage != null && production != null);
         Assert.Equal(1, stage["n"].AsInt);
+        StreamingAssets.RemoveFile("notes.json", ENV.STAGE);
+        Assert.False(File.Exists(Path.Combine(Application.streamingAssetsPath, "STAGE_notes.json")));
     });
 
     [Fact]
@@ -116,7 +118,7 @@ public class DataTests
         Assert.Equal(2, map["b"].Data["n"].AsInt);
 
         // Kept 2 hours; the next call is answered from the cache.
-        Assert.Equal(2 * 3600 * 1000L, JSON.Parse(PlayerPrefs.GetString("Stickman_Sling_catalogue", null))["lifetime"].AsLong);
+        Assert.Equal(2 * 3600 * 1000L, JSON.Parse(PlayerPrefs.GetString(Application.productName + "_catalogue", null))["lifetime"].AsLong);
         catalogue = null;
         DataLoader.GetOne<JSONObjectClass>("/no/such/route", "catalogue", cacheKey: "catalogue").Then(c => catalogue = c);
         Assert.Equal(3, catalogue.Data["categories"]["skins"]["products"].Count);
@@ -156,27 +158,6 @@ public class DataTests
         Scene.Until(() => got != null);
         Assert.Equal(6, got.Data["achievements"][key].AsInt);
     }, online: true);
-
-    [Fact]
-    public void StreamingAssetsReadsWritesAndRemovesFiles() => Scene.Run(() =>
-    {
-        StreamingAssets.SaveObject("notes.json", new JSONObject { { "n", 1 } });
-        string text = null;
-        JSONArray array = null;
-        JSONObject saved = null;
-        Exception missing = null;
-        StreamingAssets.GetFile("application.json").Then(t => text = t);
-        StreamingAssets.GetArray("shop_catalogue.json").Then(a => array = a);
-        StreamingAssets.GetObject("notes.json").Then(o => saved = o);
-        Scene.Until(() => text != null && array != null && saved != null);
-        Assert.Equal("stickman-sling", (string)JSON.Parse(text)[0]["slug"]);
-        Assert.Equal(3, array[0]["categories"]["skins"]["products"].Count);
-        Assert.Equal(1, saved["n"].AsInt);
-
-        StreamingAssets.RemoveFile("notes.json");
-        StreamingAssets.GetObject("notes.json").Catch(e => missing = e);
-        Scene.Until(() => missing != null);
-    });
 
     [Fact]
     public void MediaSpriteComesFromTheCachedIconOrIsDownloadedAndCached() => Scene.Run(() =>

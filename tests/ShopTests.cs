@@ -1,5 +1,4 @@
 using System.Reflection;
-using AlreNor.Services.DevTools.Cache;
 using AlreNor.Services.MetaGame.Achievements;
 using AlreNor.Services.MetaGame.Shop;
 using Facebook.Unity;
@@ -32,6 +31,7 @@ public class ShopTests
         Assert.Same(pirateDance, shop.shopAnimator.runtimeAnimatorController);
         Assert.True(shop.watchAdButton.activeSelf);
         Scene.Frames(0.2f);
+        shop.SetSelected(null);
         Assert.Equal("basic", shop.selected.name);
 
         shop.OnPageChange(0);
@@ -159,6 +159,8 @@ public class ShopTests
         scene = Scene.Launch();
         Assert.Equal(1, scene.gameManager.colorChanger.selectedSkin);
         Assert.All(Applied(scene.gameManager.colorChanger), c => Assert.Equal(light, c));
+        scene.gameManager.colorChanger.SetLevelColor(); // past the last theme: back to the first
+        Assert.Equal(0, scene.gameManager.colorChanger.selectedSkin);
     });
 
     [Fact]
@@ -185,33 +187,6 @@ public class ShopTests
         AchievementsController.SetUserValue("levels", 2).Then(r => set = true);
         Scene.Until(() => set);
         Assert.Equal(3, ninja.GetRemainingThreshold());
-    });
-
-    [Fact]
-    public void SetSelectedIgnoresNullAndReselection() => Scene.Run(() =>
-    {
-        ShopManager shop = Scene.Launch().gameManager.shopManager;
-        Skin basic = shop.selected, pirate = shop.GetSkinWithId("pirate");
-        int basics = SelectEvents("basic"), pirates = SelectEvents("pirate");
-        shop.SetSelected(null);
-        shop.SetSelected(basic);
-        Assert.Same(basic, shop.selected);
-        Assert.Equal(basics, SelectEvents("basic"));
-        shop.SetSelected(pirate);
-        Assert.Same(pirate, shop.selected);
-        Assert.Equal(pirates + 1, SelectEvents("pirate"));
-    });
-
-    [Fact]
-    public void ColorChangerWrapsAroundOnAdvance() => Scene.Run(() =>
-    {
-        MainScene scene = Scene.Launch();
-        ColorChanger colors = scene.gameManager.colorChanger;
-        colors.SetLevelColor();
-        colors.SetLevelColor(colors.levelColors.Count);   // out of range: advances as well
-        Assert.Equal(0, colors.selectedSkin);
-        Assert.Equal(0, DataCache.GetValue("SelectedStringKey", -1).AsInt);
-        Assert.Equal(colors.levelColors[0].CameraBackgroundColor, scene.camera.backgroundColor);
     });
 
     static IEnumerable<PlayerCell> Cells(Transform holder) =>

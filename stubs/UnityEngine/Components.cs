@@ -8,7 +8,6 @@ namespace UnityEngine
     public sealed class Camera : Behaviour
     {
         public Color backgroundColor;
-        public bool orthographic = true;
         public float orthographicSize = 5;
         public int pixelWidth = 1080, pixelHeight = 1920;
 

@@ -20,7 +20,7 @@ namespace UnityEngine
         public static List<string> OpenedURLs { get; } = new List<string>();
         public static bool isEditor { get; set; }
         public static bool isPlaying => true;
-        public static string productName => "Stickman Sling";
+        public static string productName => "Sling";
         public static string version => "1.0.0";
         public static string streamingAssetsPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
         public static string persistentDataPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "PersistentData");

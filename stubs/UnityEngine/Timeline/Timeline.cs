@@ -26,7 +26,7 @@ namespace UnityEngine.Timeline
 
         public IEnumerable<TimelineClip> GetClips() => clips;
 
-        // Adds a clip at time 0 (5 s long) holding a new asset of type T; set its start as needed.
+        // Adds a clip at time 0 holding a new asset of type T; set its start as needed.
         public TimelineClip CreateClip<T>() where T : PlayableAsset, new()
         {
             var clip = new TimelineClip { asset = ScriptableObject.CreateInstance<T>(), displayName = typeof(T).Name };

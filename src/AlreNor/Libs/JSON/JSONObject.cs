@@ -52,15 +52,6 @@ namespace AlreNor.Libs.JSON
             return _values.ContainsKey(aKey);
         }
 
-        /// <summary>Remove a key; returns its node, null if it was missing.</summary>
-        public JSONNode Remove(string aKey)
-        {
-            if (!_values.TryGetValue(aKey, out var node)) return null;
-            _values.Remove(aKey);
-            _keys.Remove(aKey);
-            return node;
-        }
-
         public IEnumerator<KeyValuePair<string, JSONNode>> GetEnumerator()
         {
             foreach (var key in Keys) yield return new KeyValuePair<string, JSONNode>(key, _values[key]);

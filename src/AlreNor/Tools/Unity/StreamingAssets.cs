@@ -7,6 +7,7 @@ using AlreNor.Libs.JSON;
 using UnityEngine.Networking;
 using RSG;
 using AlreNor.Services.GamingCloud;
+using Application = UnityEngine.Application;
 
 namespace AlreNor.Tools.Unity
 {
@@ -23,7 +24,7 @@ namespace AlreNor.Tools.Unity
         private static IEnumerator CoroutineLoadFile(string path, Promise<string> promise, WorkspaceSettings.ENVIRONMENT? environment = null)
         {
             path = GetStreamingAssetPath(path, environment);
-            string filePath = UnityEngine.Application.streamingAssetsPath + "/" + path;
+            string filePath = Application.streamingAssetsPath + "/" + path;
 
             if (filePath.Contains("://"))
             {
@@ -56,7 +57,7 @@ namespace AlreNor.Tools.Unity
 
         private static IEnumerator CoroutineLoadAssetBundle(string path, Promise<AssetBundle> promise)
         {
-            var filePath = UnityEngine.Application.streamingAssetsPath + "/" + path;
+            var filePath = Application.streamingAssetsPath + "/" + path;
             Debug.Log("Path : " + filePath);
             var req = new WWW(filePath);
             yield return req;

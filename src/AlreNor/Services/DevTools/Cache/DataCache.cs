@@ -408,7 +408,9 @@ namespace AlreNor.Services.DevTools.Cache
                 break;
             }
 
-            _cacheData.Remove(GetCacheKey(key, environment));
+            var memoryKey = GetCacheKey(key, environment);
+            if (_cacheData.ContainsKey(memoryKey))
+                _cacheData.Remove(memoryKey);
 
             ExecuteOnMainThread(() =>
             {

@@ -63,7 +63,7 @@ namespace AlreNor.Services.ExternalServices.Analytics
         public static void AdsShown(AdsCenter.ADS_TYPE type, string location=null, Dictionary<string, object> parameters=null, PROVIDERS providersMask=PROVIDERS.ALL & ~PROVIDERS.TENJIN)
         {
 			AdsEvent("shown", type, location, parameters, providersMask);
-		}
+        }
 
         public static void InterstitialRequestAds(Dictionary<string,object> parameters=null, PROVIDERS providersMask=PROVIDERS.ALL & ~PROVIDERS.TENJIN)
 		{
