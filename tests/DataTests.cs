@@ -66,6 +66,7 @@ public class DataTests
     {
         DataCache.CacheValue("k", "prod");
         DataCache.CacheValue("k", "stage", environment: ENV.STAGE);
+        Assert.Equal("prod", (string)DataCache.GetValue("k")); // from memory
         Func<ENV?, string> read = env => { DataCache.ClearLists(); return DataCache.GetValue("k", "none", environment: env); };
         Assert.Equal("prod", read(null));
         Assert.Equal("stage", read(ENV.STAGE));
@@ -84,6 +85,8 @@ public class DataTests
         Assert.Equal(1, stage["n"].AsInt);
         StreamingAssets.RemoveFile("notes.json", ENV.STAGE);
         Assert.False(File.Exists(Path.Combine(Application.streamingAssetsPath, "STAGE_notes.json")));
+        Application.streamingAssetsPath = "http://127.0.0.1:" + Scene.Server.Port + "/files"; // a missing file over the web
+        Assert.ThrowsAny<Exception>(() => Scene.Wait(StreamingAssets.GetFile("medias/none.json")));
     });
 
     [Fact]
@@ -177,6 +180,12 @@ public class DataTests
         Media.RemoveImage(url);
         Assert.Null(Media.GetLocalSprite(url));
         Assert.False(File.Exists(onDisk));
+
+        // Profile pictures whose path has no extension keep one cached picture per user.
+        foreach (byte user in new byte[] { 1, 2 })
+            StreamingAssets.SaveObject("medias/graph.facebook.com/" + user + "/picture.json", new JSONObject { { "suffix", "type=large" }, { "image64", Convert.ToBase64String(new[] { user }) } });
+        Assert.Equal(new byte[] { 2 }, Scene.Wait(Media.DownloadProfilePictureFacebook("2")).texture.imageBytes);
+        Assert.Equal(new byte[] { 1 }, Scene.Wait(Media.DownloadProfilePictureFacebook("1")).texture.imageBytes);
     }, online: true);
 
     [Fact]
@@ -191,6 +200,13 @@ public class DataTests
         Scene.Until(() => first != null);
         Media.GetAssetBundle("http://" + folder + "/0.assetbundle").Then(b => again = b);
         Assert.Same(first, again);
+        Media.RemoveAssetBundleVersionName(folder);
+        Assert.NotSame(first, Scene.Wait(Media.GetAssetBundle("http://" + folder + "/0.assetbundle")));
+        // A bundle that failed to load is tried again.
+        Assert.ThrowsAny<Exception>(() => Scene.Wait(Media.GetAssetBundle("http://" + server + "/none/0.assetbundle")));
+        Directory.CreateDirectory(Path.Combine(Application.streamingAssetsPath, "medias", server, "none"));
+        File.WriteAllText(Path.Combine(Application.streamingAssetsPath, "medias", server, "none", "0.assetbundle"), "v0");
+        Assert.NotNull(Scene.Wait(Media.GetAssetBundle("http://" + server + "/none/0.assetbundle")));
         Assert.Equal("0", (string)DataCache.GetJSONObject("ASSET_VERSIONS_CACHE_KEY")[folder]);
         // Next launch, version 1 (on the server only) comes from the network.
         Restart();
@@ -228,6 +244,11 @@ public class DataTests
         Assert.Equal("Empty", (string)none["Fill"]);
         Assert.Equal(3, withFile["data"]["achievements"]["file"].AsInt);
         Assert.Equal("Cannot resolve destination host", postError.Message);
+        Assert.ThrowsAny<Exception>(() => Scene.Wait(WebRequest.PostRequest(server + "/no/such/route", null)));
+        System.Net.Sockets.TcpListener silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        silent.Start(); // answers nothing: a 1000 ms timeout ends the request
+        Assert.Equal("Request timeout", Assert.ThrowsAny<Exception>(() => Scene.Wait(WebRequest.PostRequest("http://" + silent.LocalEndpoint + "/", null, 1000))).Message);
+        silent.Stop();
 
         Assert.Equal("http://h/p?a=1&b=x", WebRequest.BuildQueryString("http://h/p", new JSONObject { { "a", 1 }, { "b", "x" } }));
         Assert.Equal("http://h/p?z=0&a=1", WebRequest.BuildQueryString("http://h/p?z=0", new JSONObject { { "a", 1 } }));

@@ -32,7 +32,10 @@ public class ToolsTests
         EventDispatcher.Listen<int[]>(new ListenerRef(), name, v => all.Add(v));
         EventDispatcher.Listen<int[]>(new ListenerRef(), name, v => pairs.Add(v), v => v.Length == 2);
         GameObject holder = new GameObject("listener");
-        int goneId = EventDispatcher.Listen<int[]>(holder.AddComponent<ComponentListenerRef>(), name, v => gone.Add(v));
+        ComponentListenerRef goneRef = holder.AddComponent<ComponentListenerRef>();
+        int disposed = 0;
+        goneRef.OnDisposeMethod = () => disposed++;
+        int goneId = EventDispatcher.Listen<int[]>(goneRef, name, v => gone.Add(v));
         int[] sent = { 1, 2 };
         EventDispatcher.Trigger(name, sent);
         UnityEngine.Object.Destroy(holder);
@@ -41,6 +44,7 @@ public class ToolsTests
         Assert.Equal(new[] { sent, new[] { 3 } }, all);
         Assert.Equal(new[] { sent }, pairs);
         Assert.Single(gone);
+        Assert.Equal(1, disposed);
         Assert.NotSame(sent, all[0]);
         Assert.NotSame(all[0], pairs[0]);
         Assert.Equal(-2, EventDispatcher.Unlisten(name, goneId));
@@ -63,6 +67,17 @@ public class ToolsTests
         Assert.Equal(-1, EventDispatcher.Unlisten(name, second));
         EventDispatcher.Trigger(name, 0);
         Assert.Equal(1, calls);
+
+        // Listeners that unlisten themselves while triggered: each one is called, the last one forgets the event.
+        int[] ids = new int[2];
+        for (int n = 0; n < 2; n++)
+        {
+            int self = n;
+            ids[n] = EventDispatcher.Listen<int>(new ListenerRef(), name, v => { calls++; EventDispatcher.Unlisten(name, ids[self]); });
+        }
+        EventDispatcher.Trigger(name, 0);
+        Assert.Equal(3, calls);
+        Assert.Equal(-1, EventDispatcher.Unlisten(name, ids[1]));
     });
 
     [Fact]

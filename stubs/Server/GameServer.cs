@@ -119,7 +119,8 @@ public class GameServer : IDisposable
         catch (Exception e)
         {
             var a = e as ApiError ?? new ApiError(400, e.Message);
-            code = a.Code;
+            // An API error is an answer ({"error"} in the body); only an unknown route or file is an HTTP error.
+            code = a.Code == 404 ? 404 : 200;
             body = new JsonObject { ["error"] = new JsonObject { ["message"] = a.Message } };
         }
         Send(ctx, code, "application/json", Encoding.UTF8.GetBytes(body.ToJsonString(Relaxed)));
@@ -335,7 +336,7 @@ public class GameServer : IDisposable
 
     private JsonObject App(string slug)
     {
-        return slug != null && apps.TryGetValue(slug, out var app) ? app : throw new ApiError(404, "Application not found");
+        return slug != null && apps.TryGetValue(slug, out var app) ? app : throw new ApiError(400, "Application not found");
     }
 
     private void Org(string slug)
@@ -346,7 +347,7 @@ public class GameServer : IDisposable
     private JsonNode Catalogue(string file)
     {
         var full = Path.Combine(assets, file);
-        if (!File.Exists(full)) throw new ApiError(404, "Catalogue not found");
+        if (!File.Exists(full)) throw new ApiError(400, "Catalogue not found");
         var n = JsonNode.Parse(File.ReadAllText(full));
         return n is JsonArray a ? a[0]?.DeepClone() : n;
     }

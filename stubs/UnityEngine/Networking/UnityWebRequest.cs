@@ -35,6 +35,7 @@ namespace UnityEngine.Networking
         public DownloadHandler downloadHandler { get; }
         public bool isDone => job.done;
         public bool isNetworkError => job.done && job.networkError;
+        public bool isHttpError => job.done && job.code >= 400;
         public string error => job.done ? job.error : null;
 
         public UnityWebRequestAsyncOperation SendWebRequest()

@@ -248,6 +248,7 @@ namespace AlreNor.Services.DevTools
 
 				// reject
 				promise.Reject(new AlreNorError(ERROR_STATUS.UNKNOWN_ERROR, request.error));
+				request.Dispose();
 				yield break;
 
 			} else {
@@ -258,6 +259,7 @@ namespace AlreNor.Services.DevTools
 
 				// resolve
 				var texture = request.texture;
+				request.Dispose();
 				promise.Resolve(Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), Vector2.zero));
 
 			}
@@ -290,7 +292,8 @@ namespace AlreNor.Services.DevTools
 			// extract
 			url = url.Split(new string[]{"://"}, StringSplitOptions.None)[1];
 			string[] subs = url.Split('?');
-			string spriteId = subs[0].Remove(subs[0].LastIndexOf('.'));
+			int extension = subs[0].LastIndexOf('.');
+			string spriteId = (extension > subs[0].LastIndexOf('/') ? subs[0].Remove(extension) : subs[0]);
 			string suffix = (subs.Length > 1 ? subs[1] : string.Empty);
 			return RSG.Tuple.Create(spriteId, suffix);
 		}
@@ -392,6 +395,7 @@ namespace AlreNor.Services.DevTools
 				.Catch(error => {
 					Debug.LogError(error);
 					Debug.LogWarning("Completely failed loading asset bundle");
+					ASSET_BUNDLE_PROMISES.Remove(assetKey);
 					return Promise<AssetBundle>.Rejected(error);
 				});
 			
@@ -435,6 +439,7 @@ namespace AlreNor.Services.DevTools
 				ASSET_BUNDLES[assetKey].Unload(true);
 				ASSET_BUNDLES.Remove(assetKey);
 			}
+			ASSET_BUNDLE_PROMISES.Remove(assetKey);
 
 			// remove cached flattened data
 			UnityEngine.Caching.ClearAllCachedVersions(assetKey);

@@ -117,12 +117,12 @@ namespace AlreNor.Services.DevTools
 
         public void AddIndependentSymbols(IEnumerable<string> symbols)
         {
-            AffectIndependentSymbols(symbols.ToDictionary(symbol => symbol, symbol => true));
+            AffectIndependentSymbols(symbols.Distinct().ToDictionary(symbol => symbol, symbol => true));
         }
 
         public void RemoveIndependentSymbols(IEnumerable<string> symbols)
         {
-            AffectIndependentSymbols(symbols.ToDictionary(symbol => symbol, symbol => false));
+            AffectIndependentSymbols(symbols.Distinct().ToDictionary(symbol => symbol, symbol => false));
         }
 
         public void AffectIndependentSymbol(string symbol, bool isActive)

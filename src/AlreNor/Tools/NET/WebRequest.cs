@@ -45,7 +45,7 @@ namespace AlreNor.Tools.NET
         /// </summary>
         /// <param name="url"></param>
         /// <param name="parameters"></param>
-        /// <param name="requestTimeout"></param>
+        /// <param name="requestTimeout">In milliseconds.</param>
         /// <returns></returns>
         public static IPromise<JSONNode> PostRequest(string url, JSONObject parameters, int requestTimeout = 5000, FormFile file = null)
         {
@@ -78,10 +78,10 @@ namespace AlreNor.Tools.NET
         {
             using (UnityWebRequest asr = UnityWebRequest.Post(url, form))
             {
-                asr.timeout = requestTimeout;
+                asr.timeout = requestTimeout / 1000;
                 yield return asr.SendWebRequest();
 
-                if (asr.isNetworkError)
+                if (asr.isNetworkError || asr.isHttpError)
                 {
                     promise.Reject(new Exception(asr.error));
                 }
@@ -124,7 +124,7 @@ namespace AlreNor.Tools.NET
             // <param.Key(QUERY_STRING)> = <param.Value>
             foreach (string param in queryStrings.Keys)
             {
-                strBreak += param + "=" + (string)queryStrings[param];
+                strBreak += param + "=" + Uri.EscapeDataString((string)queryStrings[param]);
                 if (queryStrings.Count != iterator)
                 {
                     strBreak += "&";

@@ -31,7 +31,7 @@ namespace AlreNor.Tools.Unity
                 var asr = UnityWebRequest.Get(filePath);
                 yield return asr.SendWebRequest();
 
-                if (asr.isNetworkError)
+                if (asr.isNetworkError || asr.isHttpError)
                     promise.Reject(new Exception("Cannot find " + filePath + "."));
                 else
                     promise.Resolve(asr.downloadHandler.text);

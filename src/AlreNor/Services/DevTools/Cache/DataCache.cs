@@ -291,7 +291,7 @@ namespace AlreNor.Services.DevTools.Cache
 
                 if (keepOnLogout || _keysToRemove.Contains(key)) return;
                 _keysToRemove.Add(key);
-                StoreData(KEY_FOR_KEYS, _keysToRemove.ToString(), environment);
+                StoreData(KEY_FOR_KEYS, _keysToRemove.ToString());
             });
         }
 
@@ -415,7 +415,7 @@ namespace AlreNor.Services.DevTools.Cache
             ExecuteOnMainThread(() =>
             {
                 DeleteKey(key, environment);
-                StoreData(KEY_FOR_KEYS, _keysToRemove.ToString(), environment);
+                StoreData(KEY_FOR_KEYS, _keysToRemove.ToString());
             });
         }
         

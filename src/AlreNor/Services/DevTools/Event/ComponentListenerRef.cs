@@ -12,6 +12,9 @@ namespace AlreNor.Services.DevTools.Event {
     }
 
     public void Dispose() {
+      if (!IsDisposed()) {
+        OnDispose();
+      }
       _listenerRef.Dispose();
     }
 
@@ -20,6 +23,9 @@ namespace AlreNor.Services.DevTools.Event {
     }
 
     public void Dispose(Boolean disposing) {
+      if (disposing && !IsDisposed()) {
+        OnDispose();
+      }
       _listenerRef.Dispose(disposing);
     }
 

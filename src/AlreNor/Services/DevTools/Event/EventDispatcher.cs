@@ -64,15 +64,20 @@ namespace AlreNor.Services.DevTools.Event {
           eventName + " is very sad");
         return;
       }
-      for (int i = 0; i < _listener[eventName].Count; i++) {
-        Handler<T> handler = (Handler<T>)_listener[eventName][i];
+      List<object> handlers = _listener[eventName];
+      for (int i = 0; i < handlers.Count; i++) {
+        Handler<T> handler = (Handler<T>)handlers[i];
         if (handler.Listener.IsDisposed()) {
           i--;
-          _listener[eventName].Remove(handler);
+          handlers.Remove(handler);
         }
         else {
           T curVal = GetValue<T>(eventValue);
           handler.HandlerAction(curVal);
+          // A handler that unlistened moved the next one to its place.
+          if (i >= handlers.Count || handlers[i] != handler) {
+            i--;
+          }
         }
       }
     }
