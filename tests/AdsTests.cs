@@ -1,5 +1,7 @@
+using System.Reflection;
 using AlreNor.Services.ExternalServices.Ads;
 using AlreNor.Services.ExternalServices.Analytics;
+using AlreNor.Services.Security;
 using Facebook.Unity;
 using RSG;
 using UnityEngine;
@@ -86,6 +88,7 @@ public class AdsTests
         Assert.Equal(new bool?[] { false, false, true }, new[] { ads.ShowEndGameDisplay(), ads.ShowEndGameDisplay(), ads.ShowEndGameDisplay() }.Select(Result));
         Assert.Equal(shown + 1, GalriTraUtils.THIS.interstitialsShown);
         Assert.True(Logged("interstitial shown", "END_GAMES") && Logged("interstitial print", "EndGame"));
+        Assert.Equal(1, FB.LoggedEvents.Count(e => e.Name == "interstitial shown"));
     });
 
     [Fact]
@@ -127,9 +130,30 @@ public class AdsTests
         Popup().AcceptButton.onClick.Invoke(); // consent: the provider asks for videos
         Assert.True(Result(ads.StartRewarded()));
         Assert.True(Logged("rewarded print", "Skip") && Logged("rewarded shown"));
+        Assert.Equal(1, FB.LoggedEvents.Count(e => e.Name == "rewarded shown"));
         GalriTraUtils.THIS.acVideoLoadFailed();
         Assert.False(Result(ads.StartRewarded()));
+
+        // With a loading screen, the ad waits for a video to load, then rewards.
+        AdsCenter.SetLoadingScreen(new GameObject("Loading"), ads.transform);
+        IPromise<ActionToken> reward = AdsCenter.Instance.DisplayRewarded("shop");
+        Scene.Frames(0.3f);
+        GalriTraUtils.THIS.acVideoLoaded();
+        Assert.NotNull(Scene.Wait(reward));
     }, online: true);
+
+    [Fact]
+    public void MoPubProviderLoadsItsAdUnitsAndAnInactivePlatformRejectsLoadsAndShowsNoBanner() => Scene.Run(() =>
+    {
+        Scene.Launch();
+        MoPubProvider provider = UnityEngine.Object.FindObjectOfType<MoPubProvider>();
+        Assert.True((bool)typeof(MoPubProvider).GetField("adUnitsInitialized", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(provider));
+        Assert.False(Scene.Wait(provider.LoadInterstitial())); // no fill here
+        typeof(MoPubProvider).GetField("_choosenMoPubPlateform", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(provider, null);
+        Assert.IsType<InactivePlatformException>(Assert.ThrowsAny<Exception>(() => Scene.Wait(provider.LoadInterstitial())));
+        Assert.IsType<InactivePlatformException>(Assert.ThrowsAny<Exception>(() => Scene.Wait(provider.LoadRewarded())));
+        provider.DisplayBanner();
+    });
 
     [Fact]
     public void RewardedLoaderSignalsReadyOnEachLoadAndNotReadyWhenAVideoStarts() => Scene.Run(() =>

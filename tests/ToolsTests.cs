@@ -162,6 +162,7 @@ public class ToolsTests
         GameEvents.Bought("noads");
         GameEvents.UnlockSkin("pirate");
         GameEvents.AchievementUnlocked("stars", 10);
+        AnalyticsCenter.SendEvent("coins", new Dictionary<string, object> { { "value", 3 } });
         GameEvents.OpenMenu("shop");
         Scene.Frames(1);
         GameEvents.CloseMenu("shop");
@@ -172,6 +173,13 @@ public class ToolsTests
         Scene.Relaunch();
         ForgetGameEvents();
         GameEvents.EndGame(GAME_TYPE.STAGE, COMPLETION_STATUS.FAIL, 0, false, "spike", 2701);
+        // A game after a rewarded ad watched outside it: its time without ads is its whole time.
+        GameEvents.StartRewarded();
+        Scene.Frames(0.5f);
+        GameEvents.CloseRewarded("shop");
+        GameEvents.StartGame(GAME_TYPE.ENDLESS);
+        Scene.Frames(1);
+        GameEvents.EndGame(GAME_TYPE.ENDLESS, COMPLETION_STATUS.FAIL, 1, false, "saw");
 
         List<FBAppEvent> events = FB.LoggedEvents.Skip(from).ToList();
         string[] log = events.Select(e => e.Name + "{" + string.Join(",", e.Parameters.OrderBy(p => p.Key, StringComparer.Ordinal)
@@ -184,11 +192,12 @@ public class ToolsTests
             "death item{name=spike}", "endless score{}55", "endless bestscore{}55", "stars{}12", "stage stars{name=2701}3",
             "EARNED_RESOURCES{amount=5,itemId=ninja,itemType=skin,name=coins}", "rewarded seen{name=shop}",
             "interstitial seen{name=end}", "buy{name=noads}", "unlock skin{name=pirate}", "achievement unlocked{name=stars10}",
-            "menu open{name=shop}", "GDPR custom popup{name=show}", "GDPR popup{name=ACCEPTED}", "stage retry{name=2701}2",
+            "menu open{name=shop}", "coins{}3", "GDPR custom popup{name=show}", "GDPR popup{name=ACCEPTED}", "stage retry{name=2701}2",
         })
             Assert.Contains(expected, log);
         Assert.DoesNotContain("stage attempt{name=2701}3", log);
         Assert.InRange(events.Single(e => e.Name == "menu time").Value.Value, 0.9f, 1.1f);
+        Assert.InRange(events.Last(e => e.Name == "game time no ads").Value.Value, 0.9f, 1.1f);
     });
 
     static SymbolsManager GetSymbols()

@@ -1,5 +1,6 @@
 // Stand-in for the MoPub Unity SDK (MoPubBase, MoPubAndroid, MoPubManager; not available here): no network, no fills.
 using System;
+using System.Collections;
 using UnityEngine;
 
 public class MoPubBase
@@ -34,6 +35,13 @@ public class MoPubAndroid : MoPubBase
     public static void ShowBanner(string adUnitId, bool shouldShow) => Log("show banner " + shouldShow, adUnitId);
     public static void DestroyBanner(string adUnitId) => Log("destroy banner", adUnitId);
     public static void RequestRewardedVideo(string adUnitId) => Log("request rewarded video", adUnitId);
+
+    // No network: the request fails with no fill, on a later frame as the native SDK answers.
+    public static void RequestInterstitialAd(string adUnitId)
+    {
+        Log("request interstitial", adUnitId);
+        MoPubManager.Later(() => MoPubManager.RaiseInterstitialFailed("No fill", adUnitId));
+    }
 
     public static void LoadConsentDialog() => MoPubManager.RaiseConsentDialogLoaded();
     public static void ShowConsentDialog() => MoPubManager.RaiseConsentDialogShown();
@@ -74,9 +82,24 @@ public class MoPubManager : MonoBehaviour
     public static event Action OnConsentDialogShownEvent;
     public static event Action<MoPubBase.Consent.Status, MoPubBase.Consent.Status, bool> OnConsentStatusChangedEvent;
 
+    internal static void RaiseInterstitialFailed(string errorMsg, string adUnitId) => OnInterstitialFailedEvent?.Invoke(errorMsg, adUnitId);
     internal static void RaiseConsentDialogLoaded() => OnConsentDialogLoadedEvent?.Invoke();
     internal static void RaiseConsentDialogShown() => OnConsentDialogShownEvent?.Invoke();
     internal static void RaiseConsentStatusChanged(MoPubBase.Consent.Status oldStatus, MoPubBase.Consent.Status newStatus, bool canCollect) =>
         OnConsentStatusChangedEvent?.Invoke(oldStatus, newStatus, canCollect);
+
+    // Runs the callback on the next frame from a MoPubManager object, the SDK's callback receiver in the scene.
+    internal static void Later(Action callback)
+    {
+        var receiver = new GameObject("MoPubManager").AddComponent<MoPubManager>();
+        receiver.StartCoroutine(NextFrame(receiver.gameObject, callback));
+    }
+
+    private static IEnumerator NextFrame(GameObject receiver, Action callback)
+    {
+        yield return null;
+        Destroy(receiver);
+        callback();
+    }
 }
 #pragma warning restore 67

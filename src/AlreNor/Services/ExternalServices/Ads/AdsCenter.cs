@@ -184,12 +184,7 @@ namespace AlreNor.Services.ExternalServices.Ads
             SetNbGamesCount(_nbGamesCount + 1);
 
             if (displayInterstitial)
-                return DisplayInterstitial(AdsLocation.END_GAMES).Then(shown =>
-                {
-                    if (shown)
-                        MarkVideoAdsShown(ADS_TYPE.Interstitial, AdsLocation.END_GAMES);
-                    return shown;
-                });
+                return DisplayInterstitial(AdsLocation.END_GAMES);
 
             return Promise<bool>.Resolved(false);
         }
@@ -381,7 +376,6 @@ namespace AlreNor.Services.ExternalServices.Ads
                             return null;
                         }
 
-                        MarkVideoAdsShown(ADS_TYPE.Rewarded, location);
                         var newActionToken = new ActionToken(ACTION_ID.DISPLAY_REWARDED.ToString());
                         DataLoader.GetOne<ActionToken>("/signed/ads/reward/video/create", "action_token", newActionToken.ToJSON());
                         return newActionToken;
@@ -424,10 +418,14 @@ namespace AlreNor.Services.ExternalServices.Ads
                                     return null;
                                 }
 
-                                MarkVideoAdsShown(ADS_TYPE.Rewarded, location);
                                 var newActionToken = new ActionToken(ACTION_ID.DISPLAY_REWARDED.ToString());
                                 DataLoader.GetOne<ActionToken>("/signed/ads/reward/video/create", "action_token", newActionToken.ToJSON());
                                 return newActionToken;
+                            }).Then(token =>
+                            {
+                                if (result.CurState == PromiseState.Pending)
+                                    result.Resolve(token);
+                                return token;
                             });
                         }
                     }

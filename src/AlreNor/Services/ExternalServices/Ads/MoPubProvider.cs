@@ -69,6 +69,8 @@ namespace AlreNor.Services.ExternalServices.Ads
         public void Init(string appleId, string androidId)
         {
             SelectPlateform();
+            if (_choosenMoPubPlateform != null)
+                StartCoroutine(InitCoroutine());
         }
 
         private IEnumerator InitCoroutine()
@@ -192,7 +194,7 @@ namespace AlreNor.Services.ExternalServices.Ads
 
         public void DisplayBanner()
         {
-            if (showingBanner)
+            if (showingBanner || _choosenMoPubPlateform == null)
                 return;
 
             MoPubAndroid.CreateBanner(_choosenMoPubPlateform.bannerIds[0], _choosenMoPubPlateform.bannerPosition);
@@ -288,7 +290,8 @@ namespace AlreNor.Services.ExternalServices.Ads
             isInterstitialReady = false;
             _loadingInterstitialPromise = null;
             LoadInterstitial();
-            interPromise.Resolve(true);
+            if (interPromise != null && interPromise.CurState == PromiseState.Pending)
+                interPromise.Resolve(true);
             if (!wasShowingBanner) return;
             DisplayBanner();
             wasShowingBanner = false;
@@ -302,10 +305,11 @@ namespace AlreNor.Services.ExternalServices.Ads
 
         public IPromise<bool> LoadInterstitial()
         {
-            if (!_choosenMoPubPlateform.isActive) Promise<bool>.Rejected(new InactivePlatformException());
+            if (_choosenMoPubPlateform == null || !_choosenMoPubPlateform.isActive) return Promise<bool>.Rejected(new InactivePlatformException());
             if (_loadingInterstitialPromise != null)
                 return _loadingInterstitialPromise;
 
+            MoPubAndroid.RequestInterstitialAd(_choosenMoPubPlateform.interstitialIds[0]);
             loadingInterstitial = true;
             _loadingInterstitialPromise = new Promise<bool>();
             return _loadingInterstitialPromise;
@@ -391,7 +395,7 @@ namespace AlreNor.Services.ExternalServices.Ads
 
         public IPromise<bool> LoadRewarded()
         {
-            if (!_choosenMoPubPlateform.isActive) return Promise<bool>.Rejected(new InactivePlatformException());
+            if (_choosenMoPubPlateform == null || !_choosenMoPubPlateform.isActive) return Promise<bool>.Rejected(new InactivePlatformException());
             if (_loadingRewardedPromise != null)
                 return _loadingRewardedPromise;
 
@@ -493,6 +497,9 @@ namespace AlreNor.Services.ExternalServices.Ads
         /// </summary>
         public void HandleVideoLoaded()
         {
+            if (_loadingRewardedPromise != null && _loadingRewardedPromise.CurState == PromiseState.Pending)
+                _loadingRewardedPromise.Resolve(true);
+            _loadingRewardedPromise = null;
             loadingRewarded = false;
             rewardedReady = true;
             EventListenerCenter.Default.SetValueAndForceNotify(AdsCenter.Notif_Rewarded_Loaded, true);
@@ -504,7 +511,8 @@ namespace AlreNor.Services.ExternalServices.Ads
         public void HandleVideoLoadFailed()
         {
             Debug.LogError("IMO-HandleVideoLoadFailed------------");
-            _loadingRewardedPromise.Resolve(false);
+            if (_loadingRewardedPromise != null && _loadingRewardedPromise.CurState == PromiseState.Pending)
+                _loadingRewardedPromise.Resolve(false);
             _loadingRewardedPromise = null;
             loadingRewarded = false;
             rewardedReady = false;

@@ -51,6 +51,7 @@ namespace AlreNor.Services.ExternalServices.Analytics
 		public static void StartGame(GAME_TYPE gameType, int stage=-1, string skinName=null)
 		{
 			gameStarted = Time.unscaledTime;
+			adsDelta = 0f;
 			
 			if(skinName!=null)
 				AnalyticsCenter.SendEvent("play skin:" + skinName);

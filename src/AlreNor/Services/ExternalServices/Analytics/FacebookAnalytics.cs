@@ -41,7 +41,7 @@ namespace AlreNor.Services.ExternalServices.Analytics
 			
 			if(parameters.ContainsKey("value"))
 			{
-				val = (float)parameters["value"];
+				val = System.Convert.ToSingle(parameters["value"]);
 				parameters.Remove("value");
 			}
 			else

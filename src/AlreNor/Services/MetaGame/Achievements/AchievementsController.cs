@@ -80,7 +80,7 @@ namespace AlreNor.Services.MetaGame.Achievements
                     }
 
                     // Register Prizes
-                    if (result.Data["action_tokens"] != null && result.Data["action_tokens"].AsArray != null)
+                    if (result.Data != null && result.Data["action_tokens"] != null && result.Data["action_tokens"].AsArray != null)
                     {
                         JSONArray actionTokens = result.Data["action_tokens"].AsArray;
                         for (int i = 0; i < actionTokens.Count; i++)
@@ -302,9 +302,13 @@ namespace AlreNor.Services.MetaGame.Achievements
                             achievement.Save();
                         }
                         List<ShopProduct> testProducts = result.Data["products"].AsArray.ConvertIntoList<ShopProduct>();
-                        foreach (ShopProduct product in testProducts)
+                        // Every achievement gets the same product list; it is added once.
+                        if (products.Count == 0)
                         {
-                            products.Add(product);
+                            foreach (ShopProduct product in testProducts)
+                            {
+                                products.Add(product);
+                            }
                         }
                     }));
                 }
