@@ -159,7 +159,7 @@ public class Skin : IComparable<Skin>
     /// </summary>
     public int GetRemainingThreshold()
     {
-        if(achievement == null)
+        if(achievement == null || achievement.Achievement == null)
         {
             return -1;
         }
