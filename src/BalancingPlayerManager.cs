@@ -23,7 +23,7 @@ public class BalancingPlayerManager : MonoBehaviour {
 
     private void OnEnable() {
         // A new instance on each enable, destroyed in OnDisable, so only one exists at a time.
-        balancing = Instantiate(balancingPrefab, hookPos, Quaternion.identity) as GameObject;
+        balancing = Instantiate(balancingPrefab, hookPos, Quaternion.identity);
     }
 
     private void OnDisable() {
@@ -47,13 +47,13 @@ public class BalancingPlayerManager : MonoBehaviour {
         var noads = GameObject.Find("NoAds");
         var shop = GameObject.Find("ShopButton");
         var text = GameObject.Find("LevelNumerText");
-        var pos1 = play.transform.localPosition;
-        var pos2 = noads.transform.localPosition;
-        var pos3 = shop.transform.localPosition;
-        var pos4 = text.transform.localPosition;
-        play.transform.localPosition = new Vector3(pos1.x, 0, pos1.z);
-        noads.transform.localPosition = new Vector3(pos2.x, 0, pos2.z);
-        shop.transform.localPosition = new Vector3(pos3.x, 0, pos3.z);
-        text.transform.localPosition = new Vector3(pos4.x, 0, pos4.z);
+        var playPos = play.transform.localPosition;
+        var noadsPos = noads.transform.localPosition;
+        var shopPos = shop.transform.localPosition;
+        var textPos = text.transform.localPosition;
+        play.transform.localPosition = new Vector3(playPos.x, 0, playPos.z);
+        noads.transform.localPosition = new Vector3(noadsPos.x, 0, noadsPos.z);
+        shop.transform.localPosition = new Vector3(shopPos.x, 0, shopPos.z);
+        text.transform.localPosition = new Vector3(textPos.x, 0, textPos.z);
     }
 }

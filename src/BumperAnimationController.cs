@@ -21,7 +21,7 @@ public class BumperAnimationController : MonoBehaviour {
         if (overrideBounciness) {
             var capsule = GetComponent<CapsuleCollider2D>();
             var material = capsule.sharedMaterial;
-            var newMaterial = Instantiate(material) as PhysicsMaterial2D;
+            var newMaterial = Instantiate(material);
             newMaterial.bounciness = bounciness;
             capsule.sharedMaterial = newMaterial;
         }

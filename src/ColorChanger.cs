@@ -19,7 +19,7 @@ public class LevelColors {
 /// </summary>
 public class ColorChanger : MonoBehaviour {
     public List<LevelColors> levelColors;
-    public int selectedSkin { get; private set; }
+    public int selectedColorIndex { get; private set; }
 
     [Header("Camera/Images/Materials")]
     public Camera cameraBackground;
@@ -35,12 +35,12 @@ public class ColorChanger : MonoBehaviour {
     public Image skipButtonBG;
 
     public int NbLevelsToChange = 10;
-    private string selectedStringKey = "SelectedStringKey";
+    private string selectedColorKey = "SelectedStringKey";
 
     private void Awake() {
         // Restores the saved index and applies it without advancing.
-        selectedSkin = DataCache.GetValue(selectedStringKey, 0);
-        SetLevelColor(selectedSkin);
+        selectedColorIndex = DataCache.GetValue(selectedColorKey, 0);
+        SetLevelColor(selectedColorIndex);
     }
 
     /// <summary>
@@ -49,11 +49,11 @@ public class ColorChanger : MonoBehaviour {
     /// </summary>
     public void SetLevelColor(int i = -1) {
         if (i < 0 || i >= levelColors.Count) {
-            i = (selectedSkin + 1) % levelColors.Count;
-            selectedSkin = i;
-            DataCache.CacheValue(selectedStringKey, i);
+            i = (selectedColorIndex + 1) % levelColors.Count;
+            selectedColorIndex = i;
+            DataCache.CacheValue(selectedColorKey, i);
         }
-        LevelColors newColor = GetSelectedLevelColor(i < 0 ? selectedSkin : i);
+        LevelColors newColor = GetSelectedLevelColor(i < 0 ? selectedColorIndex : i);
 
         cameraBackground.backgroundColor = newColor.CameraBackgroundColor;
         fadeBackGroundMaterial.color = newColor.EffectBackgroundColor;
@@ -66,6 +66,6 @@ public class ColorChanger : MonoBehaviour {
 
     public LevelColors GetSelectedLevelColor(int i = -1) {
         // -1 means the current selection, and the index is clamped into the list range.
-        return levelColors[Mathf.Max(0, Mathf.Min(levelColors.Count - 1, i != -1 ? i : selectedSkin))];
+        return levelColors[Mathf.Max(0, Mathf.Min(levelColors.Count - 1, i != -1 ? i : selectedColorIndex))];
     }
 }

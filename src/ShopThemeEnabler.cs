@@ -4,7 +4,7 @@ using AlreNor.Services.DevTools;
 using AlreNor.Services.MetaGame.Achievements;
 
 /// <summary>
-/// The shop uses the level-0 colour while open and restores the selected skin's colour on close.
+/// The shop uses the level-0 colour while open and restores the selected colour on close.
 /// Each opening previews the equipped skin again.
 /// </summary>
 public class ShopThemeEnabler : MonoBehaviour
@@ -18,6 +18,6 @@ public class ShopThemeEnabler : MonoBehaviour
 
     void OnDisable()
     {
-        GameManager.Instance.colorChanger.SetLevelColor(GameManager.Instance.colorChanger.selectedSkin);
+        GameManager.Instance.colorChanger.SetLevelColor(GameManager.Instance.colorChanger.selectedColorIndex);
     }
 }

@@ -137,11 +137,11 @@ public class ShopTests
         Assert.Equal(dark, scene.camera.backgroundColor);
 
         colors.SetLevelColor();
-        Assert.Equal(1, colors.selectedSkin);
+        Assert.Equal(1, colors.selectedColorIndex);
         Assert.All(Applied(colors), c => Assert.Equal(light, c));
         colors.SetLevelColor(0);
         Assert.Equal(dark, scene.camera.backgroundColor);
-        Assert.Equal(1, colors.selectedSkin);
+        Assert.Equal(1, colors.selectedColorIndex);
         Assert.Same(colors.levelColors[1], colors.GetSelectedLevelColor(9));
         Assert.Same(colors.levelColors[0], colors.GetSelectedLevelColor(-4));
 
@@ -157,10 +157,10 @@ public class ShopTests
 
         Scene.Relaunch();
         scene = Scene.Launch();
-        Assert.Equal(1, scene.gameManager.colorChanger.selectedSkin);
+        Assert.Equal(1, scene.gameManager.colorChanger.selectedColorIndex);
         Assert.All(Applied(scene.gameManager.colorChanger), c => Assert.Equal(light, c));
         scene.gameManager.colorChanger.SetLevelColor(); // past the last theme: back to the first
-        Assert.Equal(0, scene.gameManager.colorChanger.selectedSkin);
+        Assert.Equal(0, scene.gameManager.colorChanger.selectedColorIndex);
     });
 
     [Fact]
