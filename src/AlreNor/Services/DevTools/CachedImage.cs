@@ -24,8 +24,8 @@ namespace AlreNor.Services.DevTools
 
 		public override void Init (JSONObject json)
 		{
-			this._suffix = (string)json["suffix"];
-			this._image64 = (string)json["image64"];
+			this._suffix = json["suffix"];
+			this._image64 = json["image64"];
 		}
 
 		public bool SuffixEquals (string suffix) {

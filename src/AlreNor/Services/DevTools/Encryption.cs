@@ -58,8 +58,7 @@ namespace AlreNor.Services.DevTools {
     }
 
     public static Double GetTimeStamp() {
-      double timestamp = DataCache.GetTimeStamp();
-      return timestamp;
+      return DataCache.GetTimeStamp();
     }
 
     private static string GetCharFromInt(int i) {

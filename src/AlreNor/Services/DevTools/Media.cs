@@ -48,7 +48,7 @@ namespace AlreNor.Services.DevTools
 			JSONObject assetVersions = DataCache.GetJSONObject(ASSET_VERSIONS_CACHE_KEY);
 			if (assetVersions != null) {
 				foreach (string assetKey in assetVersions.Keys) {
-					ASSET_BUNDLE_VERSIONS.Add(assetKey, (string)assetVersions[assetKey]);
+					ASSET_BUNDLE_VERSIONS.Add(assetKey, assetVersions[assetKey]);
 				}
 			}
 		}

@@ -87,16 +87,15 @@ namespace AlreNor.Services.DevTools.Cache
         public override void Init(JSONObject json)
         {
             Data = json["data"];
-            _lifetime = (long)json["lifetime"];
-            _date = (double)json["date"];
+            _lifetime = json["lifetime"];
+            _date = json["date"];
             FromCache = true;
             
             if (Data == null) return;
 
             if (Data.AsObject != null)
             {
-                var temp = new JSONArray {Data};
-                Data = temp;
+                Data = new JSONArray {Data};
             }
             else if (Data.AsArray == null)
             {
@@ -136,7 +135,7 @@ namespace AlreNor.Services.DevTools.Cache
         public T Extract<T>() where T : JSONBasedClass, new()
         {
             if (Data == null || Data.AsArray == null || Data.AsArray.Count == 0) return null;
-            var extraction = (!FromCache) ? (T)(object)Data.AsArray[0] : Data.AsArray[0].AsObject.ConvertInto<T>();
+            var extraction = (!FromCache) ? (T)Data.AsArray[0] : Data.AsArray[0].AsObject.ConvertInto<T>();
             Data.AsArray[0] = extraction;
             return extraction;
         }

@@ -51,10 +51,10 @@ namespace AlreNor.Services.DevTools.Cache
             if (_keysToRemove != null) return;
             _keysToRemove = new JSONArray();
 
-            var workknowCodeObjects = GetData(KEY_FOR_KEYS);
-            if (!string.IsNullOrEmpty(workknowCodeObjects))
+            var storedKeys = GetData(KEY_FOR_KEYS);
+            if (!string.IsNullOrEmpty(storedKeys))
             {
-                var json = JSON.Parse(workknowCodeObjects);
+                var json = JSON.Parse(storedKeys);
                 if (json != null)
                 {
                     _keysToRemove = json.AsArray;
@@ -227,7 +227,7 @@ namespace AlreNor.Services.DevTools.Cache
             bool forceReset = false,
             WorkspaceSettings.ENVIRONMENT? environment = null) where T : JSONBasedClass, new()
         {
-            var ignored = GetJSONArray(key, out cachedData, forceReset, environment);
+            GetJSONArray(key, out cachedData, forceReset, environment);
             return (cachedData != null && cachedData.IsValid()) ? cachedData.ConvertToList<T>() : null;
         }
 
@@ -265,7 +265,7 @@ namespace AlreNor.Services.DevTools.Cache
         /// <returns>Cached Data if it is in the cache, null otherwise.</returns>
         public static JSONObject GetJSONObject(string key, out CachedData cachedData, bool forceReset = false, WorkspaceSettings.ENVIRONMENT? environment = null)
         {
-            var ignored = GetJSONArray(key, out cachedData, forceReset, environment);
+            GetJSONArray(key, out cachedData, forceReset, environment);
             return (cachedData != null && cachedData.IsValid() && cachedData.Data.Count > 0) ? cachedData.Data[0].AsObject : null;
         }
         

@@ -29,7 +29,7 @@ namespace AlreNor.Services.DevTools.Language
 		{
 			translations = new Dictionary<string, string>();
 			foreach (string language in json.Keys) {
-				translations.Add(language, (string)json[language]);
+				translations.Add(language, json[language]);
 			}
 		}
 

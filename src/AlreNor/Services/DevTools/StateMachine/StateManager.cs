@@ -164,16 +164,16 @@ namespace AlreNor.Services.DevTools.StateMachine
 
         public string[] GetDataKeys()
         {
-            var r = new string[] { };
-            var list = "DataKeys : ";
+            var keys = new string[] { };
+            var message = "DataKeys : ";
             foreach (string k in _sharedData.Keys)
             {
-                list += " " + k;
-                r = r.Add(k);
+                message += " " + k;
+                keys = keys.Add(k);
             }
-            Debug.Log(list);
+            Debug.Log(message);
 
-            return r;
+            return keys;
         }
     }
 }
