@@ -29,8 +29,8 @@ namespace AlreNor.Tools.NET
                 }
                 else
                 {
-                    JSONNode code = JSON.Parse(ev.Result);
-                    promise.Resolve(code);
+                    JSONNode json = JSON.Parse(ev.Result);
+                    promise.Resolve(json);
                 }
                 wc.Dispose();
             };
@@ -76,39 +76,39 @@ namespace AlreNor.Tools.NET
 
         private static IEnumerator PostRequestCoroutine(string url, WWWForm form, Promise<JSONNode> promise, int requestTimeout = 5000)
         {
-            using (UnityWebRequest asr = UnityWebRequest.Post(url, form))
+            using (UnityWebRequest request = UnityWebRequest.Post(url, form))
             {
-                asr.timeout = requestTimeout / 1000;
-                yield return asr.SendWebRequest();
+                request.timeout = requestTimeout / 1000;
+                yield return request.SendWebRequest();
 
-                if (asr.isNetworkError || asr.isHttpError)
+                if (request.isNetworkError || request.isHttpError)
                 {
-                    promise.Reject(new Exception(asr.error));
+                    promise.Reject(new Exception(request.error));
                 }
                 else
                 {
-                    JSONNode code = JSON.Parse(asr.downloadHandler.text);
+                    JSONNode json = JSON.Parse(request.downloadHandler.text);
 
-                    promise.Resolve(code);
+                    promise.Resolve(json);
                 }
             }
         }
 
         private static IEnumerator PostRequestCoroutineEditor(string url, WWWForm form, Promise<JSONNode> promise)
         {
-            using (WWW asr = new WWW(url, form))
+            using (WWW request = new WWW(url, form))
             {
-                yield return asr;
+                yield return request;
 
-                if (asr.error != null)
+                if (request.error != null)
                 {
-                    promise.Reject(new Exception(asr.error));
+                    promise.Reject(new Exception(request.error));
                 }
                 else
                 {
-                    JSONNode code = JSON.Parse(asr.text);
+                    JSONNode json = JSON.Parse(request.text);
 
-                    promise.Resolve(code);
+                    promise.Resolve(json);
                 }
             }
         }

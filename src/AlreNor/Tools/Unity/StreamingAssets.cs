@@ -28,13 +28,13 @@ namespace AlreNor.Tools.Unity
 
             if (filePath.Contains("://"))
             {
-                var asr = UnityWebRequest.Get(filePath);
-                yield return asr.SendWebRequest();
+                var request = UnityWebRequest.Get(filePath);
+                yield return request.SendWebRequest();
 
-                if (asr.isNetworkError || asr.isHttpError)
+                if (request.isNetworkError || request.isHttpError)
                     promise.Reject(new Exception("Cannot find " + filePath + "."));
                 else
-                    promise.Resolve(asr.downloadHandler.text);
+                    promise.Resolve(request.downloadHandler.text);
             }
             else if (System.IO.File.Exists(filePath))
             {

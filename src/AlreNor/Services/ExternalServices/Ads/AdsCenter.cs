@@ -370,8 +370,7 @@ namespace AlreNor.Services.ExternalServices.Ads
                     AnalyticsCenter.SendRewardedPrint(location);
                     return _provider.DisplayRewarded().Then(token => 
                     {
-                        var isEmpty = string.IsNullOrEmpty(token);
-                        if (isEmpty)
+                        if (string.IsNullOrEmpty(token))
                         {
                             return null;
                         }
@@ -385,7 +384,7 @@ namespace AlreNor.Services.ExternalServices.Ads
                 if (_loadingScreen == null)
                 {
                     LoadRewarded(false);
-                    return Promise<ActionToken>.Resolved((ActionToken)null);
+                    return Promise<ActionToken>.Resolved(null);
                 }
 
                 Promise<ActionToken> result = new Promise<ActionToken>();
@@ -412,8 +411,7 @@ namespace AlreNor.Services.ExternalServices.Ads
                             AnalyticsCenter.SendRewardedPrint(location);
                             return _provider.DisplayRewarded().Then(token =>
                             {
-                                var isEmpty = string.IsNullOrEmpty(token);
-                                if (isEmpty)
+                                if (string.IsNullOrEmpty(token))
                                 {
                                     return null;
                                 }
@@ -432,10 +430,10 @@ namespace AlreNor.Services.ExternalServices.Ads
 
                     if (result.CurState == PromiseState.Pending)
                     {
-                       result.Resolve((ActionToken)null);
+                       result.Resolve(null);
                     }
 
-                    return Promise<ActionToken>.Resolved((ActionToken)null);
+                    return Promise<ActionToken>.Resolved(null);
                 });
 
                 timeoutSequence.Run();
@@ -536,14 +534,12 @@ namespace AlreNor.Services.ExternalServices.Ads
 
         bool IsInMinTimerBetweenInterstitial()
         {
-            bool isInIt = (Time.unscaledTime - _lastTimeInterstitial < _minDelayBetweenInterstitial);
-            return isInIt;
+            return Time.unscaledTime - _lastTimeInterstitial < _minDelayBetweenInterstitial;
         }
 
         bool IsInNbGamesBetweenInterstitial()
         {
-            bool isInIt = (_nbGamesCount + 1 >= _nbGamesBetweenInterstitial);
-            return isInIt;
+            return _nbGamesCount + 1 >= _nbGamesBetweenInterstitial;
         }
         #endregion
     }

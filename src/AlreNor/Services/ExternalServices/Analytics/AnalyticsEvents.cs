@@ -120,14 +120,14 @@ namespace AlreNor.Services.ExternalServices.Analytics
 				if(isBestScore) { AnalyticsCenter.SendEvent("endless bestscore", scoreParameters); }
 			}
 			
-			string key2 = gameType == GAME_TYPE.STAGE? "stage " : "game ";
-			key2 += "time";
+			string timeKey = gameType == GAME_TYPE.STAGE? "stage " : "game ";
+			timeKey += "time";
 			
-			AnalyticsCenter.SendEvent(key2 + (gameType == GAME_TYPE.STAGE? ":" + stage : string.Empty), time);
+			AnalyticsCenter.SendEvent(timeKey + (gameType == GAME_TYPE.STAGE? ":" + stage : string.Empty), time);
 			
-			key2 += " no ads";
+			timeKey += " no ads";
 			
-			AnalyticsCenter.SendEvent(key2 + (gameType == GAME_TYPE.STAGE? ":" + stage : string.Empty), time - adsDelta);
+			AnalyticsCenter.SendEvent(timeKey + (gameType == GAME_TYPE.STAGE? ":" + stage : string.Empty), time - adsDelta);
 			deathItem = deathItem.Trim(new char[]{'('});
 			AnalyticsCenter.SendEvent("death item:" + deathItem);
 		}

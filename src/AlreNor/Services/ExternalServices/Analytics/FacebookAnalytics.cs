@@ -33,9 +33,9 @@ namespace AlreNor.Services.ExternalServices.Analytics
 			{
 				for(int i = 1; i < keys.Length; ++i)
 				{
-					string key2 = "key" + i;
-					if(i == 1) key2 = "name";
-					parameters[key2] = keys[i];
+					string parameterKey = "key" + i;
+					if(i == 1) parameterKey = "name";
+					parameters[parameterKey] = keys[i];
 				}
 			}
 			

@@ -301,11 +301,11 @@ namespace AlreNor.Services.MetaGame.Achievements
                             achievement.UpdateUserValueAndCheckReward(result.Data["achievements"].AsObject[sentAchievement.Key].AsInt);
                             achievement.Save();
                         }
-                        List<ShopProduct> testProducts = result.Data["products"].AsArray.ConvertIntoList<ShopProduct>();
+                        List<ShopProduct> claimedProducts = result.Data["products"].AsArray.ConvertIntoList<ShopProduct>();
                         // Every achievement gets the same product list; it is added once.
                         if (products.Count == 0)
                         {
-                            foreach (ShopProduct product in testProducts)
+                            foreach (ShopProduct product in claimedProducts)
                             {
                                 products.Add(product);
                             }
