@@ -44,10 +44,8 @@ public class MainScene
         Button shopNoAdsButton = shopNoAds.AddComponent<Button>();
         scene.shopScreen.SetActive(false);
 
-        GameObject skipButton = Child("SkipButton", scene.canvas);
-        Image skipImage = skipButton.AddComponent<Image>();
-        GameObject endGame = Child("EndGame", scene.canvas);
-        Animator endGameAnimator = endGame.AddComponent<Animator>();
+        Image skipImage = Child("SkipButton", scene.canvas).AddComponent<Image>();
+        Animator endGameAnimator = Child("EndGame", scene.canvas).AddComponent<Animator>();
 
         scene.gdprPopup = Child("GDPRPopup", scene.canvas);
         GDPRPopup popup = scene.gdprPopup.AddComponent<GDPRPopup>();

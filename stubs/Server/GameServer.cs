@@ -118,10 +118,10 @@ public class GameServer : IDisposable
         }
         catch (Exception e)
         {
-            var a = e as ApiError ?? new ApiError(400, e.Message);
+            var apiError = e as ApiError ?? new ApiError(400, e.Message);
             // An API error is an answer ({"error"} in the body); only an unknown route or file is an HTTP error.
-            code = a.Code == 404 ? 404 : 200;
-            body = new JsonObject { ["error"] = new JsonObject { ["message"] = a.Message } };
+            code = apiError.Code == 404 ? 404 : 200;
+            body = new JsonObject { ["error"] = new JsonObject { ["message"] = apiError.Message } };
         }
         Send(ctx, code, "application/json", Encoding.UTF8.GetBytes(body.ToJsonString(Relaxed)));
     }
@@ -242,14 +242,14 @@ public class GameServer : IDisposable
             }
             case "/admin/member/get/applications":
             {
-                var ms = new JsonObject();
+                var memberships = new JsonObject();
                 foreach (var o in orgs)
                 {
                     var org = (JsonObject)o.Value.DeepClone();
                     org["applications"] = new JsonArray(apps.Values.Where(a => (string)a["orgSlug"] == o.Key).Select(a => a.DeepClone()).ToArray());
-                    ms[o.Key] = org;
+                    memberships[o.Key] = org;
                 }
-                return new JsonObject { ["memberships"] = ms };
+                return new JsonObject { ["memberships"] = memberships };
             }
             case "/application/get":
             case "/admin/application/get":

@@ -86,11 +86,11 @@ namespace UnityEngine
             if (v is null || v is string) return v;
             if (map.TryGetValue(v, out var n)) return n;
             if (v is Events.UnityEvent e) return e.Copy();
-            Func<object, object> m = x => x != null && map.TryGetValue(x, out var y) ? y : x;
+            Func<object, object> remap = x => x != null && map.TryGetValue(x, out var y) ? y : x;
             if (v is Array a && a.Rank == 1 && !a.GetType().GetElementType().IsValueType)
             {
                 var c = (Array)a.Clone();
-                for (int i = 0; i < c.Length; i++) c.SetValue(m(c.GetValue(i)), i);
+                for (int i = 0; i < c.Length; i++) c.SetValue(remap(c.GetValue(i)), i);
                 return c;
             }
             var t = v.GetType();
@@ -99,13 +99,13 @@ namespace UnityEngine
             if (def == typeof(List<>))
             {
                 var l = (IList)Activator.CreateInstance(t);
-                foreach (var x in (IList)v) l.Add(m(x));
+                foreach (var x in (IList)v) l.Add(remap(x));
                 return l;
             }
             if (def == typeof(Dictionary<,>))
             {
                 var d = (IDictionary)Activator.CreateInstance(t);
-                foreach (DictionaryEntry x in (IDictionary)v) d[x.Key] = m(x.Value);
+                foreach (DictionaryEntry x in (IDictionary)v) d[x.Key] = remap(x.Value);
                 return d;
             }
             return v;

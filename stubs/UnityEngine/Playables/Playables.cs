@@ -79,7 +79,7 @@ namespace UnityEngine.Playables
 
     public struct ScriptPlayable<T> where T : class, IPlayableBehaviour, new()
     {
-        static readonly MethodInfo Clone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
+        static readonly MethodInfo MemberwiseCloneMethod = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
         internal PlayableNode node;
 
         public static ScriptPlayable<T> Create(PlayableGraph graph, int inputCount = 0) =>
@@ -87,7 +87,7 @@ namespace UnityEngine.Playables
 
         // The template is copied, so each playable has its own behaviour.
         public static ScriptPlayable<T> Create(PlayableGraph graph, T template, int inputCount = 0) =>
-            new ScriptPlayable<T> { node = new PlayableNode(graph.data, template == null ? new T() : (T)Clone.Invoke(template, null), inputCount) };
+            new ScriptPlayable<T> { node = new PlayableNode(graph.data, template == null ? new T() : (T)MemberwiseCloneMethod.Invoke(template, null), inputCount) };
 
         public T GetBehaviour() => node?.behaviour as T;
 
