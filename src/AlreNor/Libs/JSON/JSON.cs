@@ -32,7 +32,7 @@ namespace AlreNor.Libs.JSON
             if (c == '{' || c == '[')
             {
                 var end = c == '{' ? '}' : ']';
-                JSONNode container = c == '{' ? new JSONObject() : (JSONNode)new JSONArray();
+                JSONNode container = c == '{' ? new JSONObject() : new JSONArray();
                 pos++;
                 if (Next(s, ref pos) == end)
                 {
