@@ -213,7 +213,7 @@ public class GameServer : IDisposable
     // The prizes, now owned by the device.
     private JsonArray Prizes(string device, IEnumerable<JsonNode> prizes)
     {
-        return new JsonArray(prizes.OfType<JsonObject>().Select(p => (JsonNode)Unlock(device,
+        return new JsonArray(prizes.OfType<JsonObject>().Select(p => Unlock(device,
             (string)p["category"], (string)p["product"], p["quantity"] == null ? 1 : (long)Num(p["quantity"]))).ToArray());
     }
 
